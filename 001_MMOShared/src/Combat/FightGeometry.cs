@@ -52,8 +52,8 @@ public static class FightGeometry
         {
             (a, b) = (b, a);
         }
-        var x = a.X;
-        var y = a.Y;
+        int x = a.X;
+        int y = a.Y;
         var dx = Math.Abs(b.X - a.X);
         // dy is kept negative, as Bresenham's integer error form needs; error then balances both
         // axes.
@@ -341,7 +341,7 @@ public static class FightGeometry
     {
         // InBounds is checked first so that GetCell is never called outside the grid; Void cells
         // are left out of areas.
-        if (grid.InBounds(x, y) && grid.GetCell(x, y) != CellKind.Void)
+        if (grid.InBounds(x, y) && grid.GetCell(x, y) != CellType.Void)
         {
             result.Add(new GridPoint(x, y));
         }

@@ -3,36 +3,6 @@ using MemoryPack;
 namespace MMO.Shared.Protocol;
 
 /// <summary>
-/// Which facet of the auction dataset to return.
-/// </summary>
-public enum AuctionCategory : byte
-{
-    /// <summary>
-    /// All is value zero, so an unset byte decodes as no category filter.
-    /// </summary>
-    All,
-    Weapon,
-    Armor,
-    Accessory,
-    Consumable,
-    Material,
-    Gem,
-    Quest,
-}
-
-/// <summary>Sort order for browse.</summary>
-public enum AuctionSort : byte
-{
-    /// <summary>
-    /// Member order fixes the wire values; PriceAscending is zero and matches the property default.
-    /// </summary>
-    PriceAscending,
-    PriceDescending,
-    RecentlyListed,
-    ExpiringSoon,
-}
-
-/// <summary>
 /// Client → server. Fetch a page of listings, filtered by
 /// <c>Query</c>, category and level band. <c>Page</c> is the page to
 /// return.

@@ -17,17 +17,6 @@ public partial class HandshakeRequest
     public string GameDataHash { get; set; } = string.Empty;
 }
 
-/// <summary>Keep-alive (client → gateway). Le serveur répond Pong immédiatement.</summary>
-[MemoryPackable]
-public partial struct Ping
-{
-    public uint   Sequence        { get; set; }
-    /// <summary>
-    /// Sequence pairs each Pong with its Ping, so a late or missing reply is matched correctly.
-    /// </summary>
-    public long   ClientTimestamp { get; set; } // ticks .NET du client au moment de l'envoi
-}
-
 /// <summary>Réponse immédiate du gateway à un Ping. ServerTimeMs en ms UTC (Unix).</summary>
 [MemoryPackable]
 public partial struct Pong

@@ -8,30 +8,6 @@ namespace MMO.Shared.Protocol;
 //   quelles, l'UI de choix ne calcule rien.
 //   Ces types restent génériques : aucune clé de contenu ici, conformément à l'usage du Shared.
 
-/// <summary>Ce qu'un sort vise, à côté de la portée/ligne de vue (vocabulaire fermé — DESIGN.md §14.6).</summary>
-public enum FightTargetKind
-{
-    /// <summary>Le lanceur lui-même (buff/soin).</summary>
-    Self = 0,
-
-    /// <summary>Un combattant vivant de l'autre camp.</summary>
-    Foe = 1,
-
-    /// <summary>Un combattant vivant de son camp.</summary>
-    Ally = 2,
-}
-
-/// <summary>Forme d'une zone d'effet (vocabulaire fermé — DESIGN.md §14.6) : on cible une case,
-/// l'effet tombe sur les combattants de la zone.</summary>
-public enum FightAreaShape
-{
-    /// <summary>Effet sur la seule case ciblée.</summary>
-    None = 0,
-
-    /// <summary>Zone circulaire autour de la case ciblée.</summary>
-    Circle = 1,
-}
-
 /// <summary>Fiche-clé d'un sort, dans ses valeurs finales (DESIGN.md §14.6) : tout ce dont l'UI de
 /// choix a besoin.</summary>
 [MemoryPackable]

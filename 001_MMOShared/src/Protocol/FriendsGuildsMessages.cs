@@ -1,12 +1,6 @@
 using MemoryPack;
 
 namespace MMO.Shared.Protocol {
-    public enum FriendRequestKind : byte {
-        Query = 0,
-        Add = 1,
-        Remove = 2,
-    }
-
     public enum GuildRequestKind : byte {
         Query = 0,
         Create = 1,

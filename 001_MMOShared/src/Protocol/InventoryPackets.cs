@@ -2,34 +2,6 @@ using MemoryPack;
 
 namespace MMO.Shared.Protocol;
 
-/// <summary>Which kind of inventory request a server reply refers to.</summary>
-public enum InventoryRequestKind : byte
-{
-    /// <summary>
-    /// Values travel as one byte each, so renumbering breaks clients built against the old order.
-    /// </summary>
-    None = 0,
-    Move = 1,
-    Use = 2,
-    Destroy = 3,
-}
-
-/// <summary>Why the server rejected an inventory request.</summary>
-public enum InventoryRejectReason : byte
-{
-    None = 0,
-    NotFound = 1,
-    NotOwner = 2,
-    InvalidContainer = 3,
-    NotEquipment = 4,
-    SlotTaken = 5,
-    WrongSlot = 6,
-    Unusable = 7,
-    InCombat = 8,
-    NotDestroyable = 9,
-    BadQuantity = 10,
-}
-
 /// <summary>Server reply for a refused inventory request: which request and why.</summary>
 [MemoryPackable]
 public partial class InventoryRejected

@@ -2,7 +2,7 @@ using MemoryPack;
 
 namespace MMO.Shared.Protocol;
 
-/// <summary>C2S 骑乘切换请求（<see cref="Opcode.ReqMount"/>）。</summary>
+/// <summary>C2S 骑乘切换请求（<see cref="Opcode.MountRequest"/>）。</summary>
 [MemoryPackable]
 public partial class MountRequest
 {

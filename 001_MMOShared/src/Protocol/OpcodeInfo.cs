@@ -6,7 +6,7 @@ namespace MMO.Shared.Protocol;
 /// </summary>
 public sealed class OpcodeInfo
 {
-    public OpcodeInfo(Opcode opcode, MessageDirection direction, DeliveryKind delivery, byte channel)
+    public OpcodeInfo(Opcode opcode, MessageDirection direction, DeliveryKind delivery, byte channel = NetChannels.Reliable)
     {
         Opcode = opcode;
         Direction = direction;

@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using Base128 = MMO.Shared.Protocol.VarintBase128;
 
 namespace MMO.Shared.Protocol
 {

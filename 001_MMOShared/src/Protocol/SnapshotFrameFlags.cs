@@ -1,6 +1,5 @@
 using System;
 using System.Buffers.Binary;
-using Base128 = MMO.Shared.Protocol.VarintBase128;
 
 namespace MMO.Shared.Protocol
 {

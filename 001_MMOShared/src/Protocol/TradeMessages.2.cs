@@ -1,18 +1,6 @@
 using MemoryPack;
 
 namespace MMO.Shared.Protocol {
-    public enum TradeRequestKind : byte {
-        /// <summary>
-        /// Invite is 0, so a default-valued request reads as an invitation.
-        /// </summary>
-        Invite = 0,
-        Answer = 1,
-        Offer = 2,
-        SetFlouz = 3,
-        Ready = 4,
-        Cancel = 5,
-    }
-
     public enum TradeEndReason : byte {
         /// <summary>
         /// Completed is 0; every other value is an abnormal end.

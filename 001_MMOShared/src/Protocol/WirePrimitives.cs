@@ -8,6 +8,20 @@ namespace MMO.Shared.Protocol
     /// </summary>
     internal static class WirePrimitives
     {
+        public const int UInt8Size = 1;
+        public const int Int16Size = 2;
+        public const int UInt16Size = 2;
+        public const int Int32Size = 4;
+        public const int UInt32Size = 4;
+        public const int UInt64Size = 8;
+        /// <summary>
+        /// Delta headers: player 8-byte id and 4-byte mask, NPC 8-byte id and 2-byte mask,
+        /// area effect 4-byte id and 2-byte mask.
+        /// </summary>
+        public const int DeltaHeaderSize = 12;
+        public const int NpcDeltaHeaderSize = 10;
+        public const int AreaEffectDeltaHeaderSize = 6;
+
         public static void WriteUInt16(Span<byte> target, int offset, ushort value)
         {
             target[offset] = (byte)value;

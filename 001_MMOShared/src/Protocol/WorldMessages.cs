@@ -2,14 +2,6 @@ using MemoryPack;
 using MMO.Shared.World;
 
 namespace MMO.Shared.Protocol {
-    public enum EntityKind : byte {
-        /// <summary>
-        /// None is the default; only players are listed.
-        /// </summary>
-        None = 0,
-        Player = 1,
-    }
-
     public enum MoveRejectReason : byte {
         None = 0,
         NotInWorld = 1,

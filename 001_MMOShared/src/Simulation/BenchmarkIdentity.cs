@@ -33,21 +33,6 @@ public readonly struct BenchmarkScenarioIdentity
 }
 
 /// <summary>
-/// Bit flags; a scenario may combine several activities, and None means none.
-/// </summary>
-[Flags]
-public enum BenchmarkScenarioActivity : ushort
-{
-    None = 0,
-    Movement = 1 << 0,
-    Combat = 1 << 1,
-    ElevatorTransition = 1 << 2,
-    ArchaeologyInteraction = 1 << 3,
-    Persistence = 1 << 4,
-    ProtocolValidation = 1 << 5
-}
-
-/// <summary>
 /// Static description of one load-test scenario; MaximumParticipants is the limit the elevator
 /// route uses to reject ordinals.
 /// </summary>

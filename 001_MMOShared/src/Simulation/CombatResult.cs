@@ -23,6 +23,13 @@ namespace MMO.Shared.Simulation
         CombatEntityId CombatId { get; }
     }
 
+    /// <summary>
+    /// The damage-dealing side of a combat participant.
+    /// </summary>
+    public interface IDamageSource : ICombatIdentified
+    {
+    }
+
     public interface ICombatSpatial
     {
         /// <summary>

@@ -34,6 +34,14 @@ namespace MMO.Shared.Simulation
         Stopped = 1 << 3
     }
 
+    public static class MovementIntent
+    {
+        /// <summary>
+        /// Full deflection of a movement axis; the client maps -1..1 to -32767..32767.
+        /// </summary>
+        public const short MaximumAxis = 32767;
+    }
+
     public static class MovementTuning
     {
         /// <summary>

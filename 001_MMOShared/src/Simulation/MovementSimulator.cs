@@ -545,13 +545,13 @@ public static class MovementSimulator
         CombatLabArena.GetLadderDismountPosition(
             in attached,
             PlayerRadiusMillimetres,
-            above: true,
+            top: true,
             out int aboveDismountX,
             out int aboveDismountZ);
         CombatLabArena.GetLadderDismountPosition(
             in attached,
             PlayerRadiusMillimetres,
-            above: false,
+            top: false,
             out int belowDismountX,
             out int belowDismountZ);
 
