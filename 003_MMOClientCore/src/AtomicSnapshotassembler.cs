@@ -274,7 +274,7 @@ namespace MMO.ClientCore
 
             var replacement = default(PlayerSnapshot);
             return RemoteKinematicProjection.TryApplyPlayer(
-                in sample, ServerTick, ref _players[index], ref replacement)
+                in sample, ServerTick, in _players[index], out replacement)
                 ? (_players[index] = replacement, SnapshotKinematicApplyResult.Accepted).Item2
                 : SnapshotKinematicApplyResult.InvalidProjection;
         }
@@ -310,7 +310,7 @@ namespace MMO.ClientCore
 
             var replacement = default(NpcSnapshot);
             return RemoteKinematicProjection.TryApplyNpc(
-                in sample, ServerTick, ref _npcs[index], ref replacement)
+                in sample, ServerTick, in _npcs[index], out replacement)
                 ? (_npcs[index] = replacement, SnapshotKinematicApplyResult.Accepted).Item2
                 : SnapshotKinematicApplyResult.InvalidProjection;
         }
@@ -371,7 +371,7 @@ namespace MMO.ClientCore
                     _playerStateOperations.TryAdd(removal.EntityId) &&
                     _playerKinematicOperations.TryAdd(removal.EntityId) &&
                     RemovePlayer(removal.EntityId),
-                ReplicatedEntityKind.Npc =>
+                ReplicatedEntityKind.NonPlayerCharacter =>
                     _npcOperations.TryAdd(removal.EntityId) && RemoveNpc(removal.EntityId),
                 ReplicatedEntityKind.AreaEffect =>
                     removal.EntityId <= uint.MaxValue &&
@@ -402,7 +402,7 @@ namespace MMO.ClientCore
                     CompactPlayers(entityIds);
                     return true;
 
-                case ReplicatedEntityKind.Npc:
+                case ReplicatedEntityKind.NonPlayerCharacter:
                     if (!ValidateNpcRemovalBatch(entityIds))
                     {
                         return false;
@@ -655,7 +655,7 @@ namespace MMO.ClientCore
 
         private static bool IsHeaderValid(in SnapshotChunkHeader header)
         {
-            bool isDelta = (header.FrameFlags & SnapshotFrameFlags.Delta) != 0;
+            bool isDelta = (header.FrameFlags & SnapshotFrameFlags.AcknowledgementRequested) != 0;
             // Header limits: frame id nonzero, baseline older than the frame, between 1 and 32
             // chunks (one bit each in the received mask), entity totals within the wire caps, no
             // reserved flags set, a split flag only when there is more than one chunk, and an
@@ -674,8 +674,8 @@ namespace MMO.ClientCore
                    header.MediumFrequencyEntityCount +
                    header.LowFrequencyEntityCount <= 352 &&
                    header.EntriesInChunk <= 352 &&
-                   (header.FrameFlags & SnapshotFrameFlags.ReservedMask) == 0 &&
-                   ((header.FrameFlags & SnapshotFrameFlags.SplitAcrossChunks) == 0 ||
+                   (header.FrameFlags & (SnapshotFrameFlags)0xFC) == 0 &&
+                   ((header.FrameFlags & SnapshotFrameFlags.IndependentRemoteKinematics) == 0 ||
                     header.ChunkCount > 1) &&
                    (isDelta
                        ? header.AcknowledgementSlot < 8

@@ -44,7 +44,7 @@ public struct CarriedTelegraphAnchorTracker
             _anchored = false;
         }
 
-        if (spatialMode == AbilitySpatialMode.Anchored)
+        if (spatialMode == AbilitySpatialMode.AnchoredAtAuthoritativeOrigin)
         {
             _anchored = true;
         }

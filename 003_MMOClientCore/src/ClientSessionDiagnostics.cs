@@ -41,7 +41,7 @@ public sealed class ClientSessionDiagnostics
     /// probe is configured or a value is observed.
     /// </summary>
     private ClientDiagnosticsFlags _capabilities =
-        ClientDiagnosticsFlags.Build |
+        ClientDiagnosticsFlags.Combat |
         ClientDiagnosticsFlags.Transport |
         ClientDiagnosticsFlags.Snapshot |
         ClientDiagnosticsFlags.Prediction;
@@ -119,15 +119,15 @@ public sealed class ClientSessionDiagnostics
         EnsureRenderedFrameHistogram();
         _capabilities |=
             ClientDiagnosticsFlags.FrameTiming |
-            ClientDiagnosticsFlags.Memory |
+            ClientDiagnosticsFlags.ManagedMemory |
             ClientDiagnosticsFlags.PlayerPresentation |
             ClientDiagnosticsFlags.NpcPresentation |
             ClientDiagnosticsFlags.Visibility |
-            ClientDiagnosticsFlags.AreaRender |
-            ClientDiagnosticsFlags.Input |
+            ClientDiagnosticsFlags.AreaRendering |
+            ClientDiagnosticsFlags.Targeting |
             ClientDiagnosticsFlags.Interaction |
             ClientDiagnosticsFlags.Portal |
-            ClientDiagnosticsFlags.LocalRender;
+            ClientDiagnosticsFlags.LocalPredictionPresentation;
     }
 
     /// <summary>
@@ -166,7 +166,7 @@ public sealed class ClientSessionDiagnostics
     {
         // Set before the validity check, so a rejected interval still marks frame timing as
         // observed.
-        _capabilities |= ClientDiagnosticsFlags.FrameTiming | ClientDiagnosticsFlags.Memory;
+        _capabilities |= ClientDiagnosticsFlags.FrameTiming | ClientDiagnosticsFlags.ManagedMemory;
         // Memory is sampled even when the frame interval is rejected below.
         ObserveManagedMemory(
             managedHeapBytes,
@@ -256,7 +256,7 @@ public sealed class ClientSessionDiagnostics
 
     public void RecordAreaRenderFailure()
     {
-        _capabilities |= ClientDiagnosticsFlags.AreaRender;
+        _capabilities |= ClientDiagnosticsFlags.AreaRendering;
         IncrementSaturating(ref _areaRenderFailures);
     }
 
@@ -274,7 +274,7 @@ public sealed class ClientSessionDiagnostics
     public void ObserveLocalRenderError(double millimetres)
     {
         // The capability is set even when the sample is rejected, just as for frame timing.
-        _capabilities |= ClientDiagnosticsFlags.LocalRender;
+        _capabilities |= ClientDiagnosticsFlags.LocalPredictionPresentation;
         if (double.IsNaN(millimetres) ||
             double.IsInfinity(millimetres) ||
             millimetres < 0)
@@ -289,7 +289,7 @@ public sealed class ClientSessionDiagnostics
 
     public void RecordTargetAttempt(bool succeeded)
     {
-        _capabilities |= ClientDiagnosticsFlags.Input;
+        _capabilities |= ClientDiagnosticsFlags.Targeting;
         IncrementSaturating(ref _targetAttempts);
         if (succeeded)
         {
@@ -299,7 +299,7 @@ public sealed class ClientSessionDiagnostics
 
     public void RecordTabAttempt(bool succeeded)
     {
-        _capabilities |= ClientDiagnosticsFlags.Input;
+        _capabilities |= ClientDiagnosticsFlags.Targeting;
         IncrementSaturating(ref _tabAttempts);
         if (succeeded)
         {
@@ -319,13 +319,13 @@ public sealed class ClientSessionDiagnostics
         // Outcomes other than these three are counted only as attempts, never as results.
         switch (outcome)
         {
-            case InteractionOutcome.Succeeded:
+            case InteractionOutcome.Success:
                 IncrementSaturating(ref _interactionSuccesses);
                 break;
             case InteractionOutcome.OutOfRange:
                 IncrementSaturating(ref _interactionOutOfRange);
                 break;
-            case InteractionOutcome.Blocked:
+            case InteractionOutcome.Obstructed:
                 IncrementSaturating(ref _interactionBlocked);
                 break;
         }
@@ -362,7 +362,7 @@ public sealed class ClientSessionDiagnostics
         ClientDiagnosticsFlags capabilities = _capabilities;
         if (isFinal)
         {
-            capabilities |= ClientDiagnosticsFlags.FinalReport;
+            capabilities |= ClientDiagnosticsFlags.Final;
         }
 
         ClientFrameDiagnostics frame = CreateFrameDiagnostics();

@@ -484,12 +484,12 @@ namespace MMO.ClientCore
             int targetZMillimetres = 0)
         {
             ThrowIfDisposed();
-            // Single-enemy aura abilities need a single-enemy aura target and self aura abilities
-            // need no target; an unknown ability identity is rejected too.
+            // Ground-point abilities need a ground-point target and self-direction abilities need
+            // no target; an unknown ability identity is rejected too.
             if (!AbilityCatalog.TryGet(abilityId, out AbilityDefinition definition)
-                || (definition.TargetingMode == AbilityTargetingMode.SingleEnemyAura
-                    && targetKind != AbilityCommandTargetKind.SingleEnemyAura)
-                || (definition.TargetingMode == AbilityTargetingMode.SelfAura
+                || (definition.TargetingMode == AbilityTargetingMode.GroundPoint
+                    && targetKind != AbilityCommandTargetKind.GroundPoint)
+                || (definition.TargetingMode == AbilityTargetingMode.SelfDirection
                     && targetKind != AbilityCommandTargetKind.None))
                 throw new ArgumentException("Ability and target kind do not match.", nameof(targetKind));
             uint commandId = _nextAbilityCommandId++;
@@ -530,23 +530,23 @@ namespace MMO.ClientCore
 
         private void SendClientHello()
         {
-            Span<byte> buffer = stackalloc byte[ClientHello.WireSizeInBytes];
+            Span<byte> buffer = stackalloc byte[ClientHello.WireSize];
             ClientHello hello = new(_clientNonce, in _worldContentIdentity, in _expectedScenario,
                 _handshakeCookie);
             if (!MessageCodec.TryWriteClientHello(buffer, in hello))
                 throw new InvalidOperationException("ClientHello did not fit its buffer.");
-            SendSingleMessage(PacketFlags.ConnectionSignaling, MessageType.ClientHello,
-                MessageChannel.Critical, buffer);
+            SendSingleMessage(PacketFlags.Handshake, MessageType.ClientHello,
+                MessageChannel.Control, buffer);
         }
 
         private void SendSessionClose()
         {
-            Span<byte> closeBuffer = stackalloc byte[SessionClose.WireSizeInBytes];
+            Span<byte> closeBuffer = stackalloc byte[SessionClose.WireSize];
             SessionClose close = new(_clientNonce, SessionCloseReason.ClientShutdown);
             if (!MessageCodec.TryWriteSessionClose(closeBuffer, in close))
                 throw new InvalidOperationException("Session close did not fit its buffer.");
             ClientDiagnosticsReport finalReport = CreateDiagnosticsReport(isFinal: true);
-            Span<byte> diagnosticsBuffer = stackalloc byte[ClientDiagnosticsReport.WireSizeInBytes];
+            Span<byte> diagnosticsBuffer = stackalloc byte[ClientDiagnosticsReport.WireSize];
             if (!MessageCodec.TryWriteClientDiagnosticsReport(diagnosticsBuffer, in finalReport))
                 throw new InvalidOperationException("Final client diagnostics did not fit its buffer.");
             // The revision advances once for the final report even though it is sent three times,
@@ -560,9 +560,9 @@ namespace MMO.ClientCore
                 uint sequence = _nextPacketSequence++;
                 _datagramWriter.Reset();
                 if (!_datagramWriter.TryAddMessage(MessageType.ClientDiagnosticsReport,
-                        MessageChannel.Critical, diagnosticsBuffer)
+                        MessageChannel.Control, diagnosticsBuffer)
                     || !_datagramWriter.TryAddMessage(MessageType.SessionClose,
-                        MessageChannel.Critical, closeBuffer))
+                        MessageChannel.Control, closeBuffer))
                     throw new InvalidOperationException("Atomic diagnostics close did not fit datagram.");
                 CompleteAndSend(sequence, PacketFlags.None);
             }
@@ -575,13 +575,13 @@ namespace MMO.ClientCore
         {
             if (!_diagnosticsCadence.IsDue(_localTick)) return;
             ClientDiagnosticsReport report = CreateDiagnosticsReport(isFinal: false);
-            Span<byte> buffer = stackalloc byte[ClientDiagnosticsReport.WireSizeInBytes];
+            Span<byte> buffer = stackalloc byte[ClientDiagnosticsReport.WireSize];
             if (!MessageCodec.TryWriteClientDiagnosticsReport(buffer, in report))
                 throw new InvalidOperationException("Client diagnostics report was not canonical.");
             // A periodic report rides only on the outgoing datagram; if it does not fit, it is
             // skipped and stays due, and the revision is not advanced.
             if (!_datagramWriter.TryAddMessage(MessageType.ClientDiagnosticsReport,
-                    MessageChannel.Critical, buffer))
+                    MessageChannel.Control, buffer))
             {
                 if (_diagnosticsPiggybackSkips != ulong.MaxValue) _diagnosticsPiggybackSkips++;
                 return;
@@ -614,9 +614,7 @@ namespace MMO.ClientCore
                 ClientSessionDiagnostics.SaturateUInt32(PredictionCorrections),
                 ClientSessionDiagnostics.QuantizeMillimetresForWire(LastPredictionCorrectionMillimetres),
                 ClientSessionDiagnostics.QuantizeMillimetresForWire(MaximumPredictionCorrectionMillimetres),
-                CombatEventQueueSaturated: 0,
-                QueuedCombatEvents: 0,
-                DroppedCombatEvents: 0);
+                discardedCatchUpTicks: 0);
             return _sessionDiagnostics.CreateReport(
                 _nextDiagnosticsRevision, sessionSeconds, isFinal,
                 in transport, in snapshot, in prediction,
@@ -664,7 +662,7 @@ namespace MMO.ClientCore
             _packetRtt.ProcessAcknowledgements(header.Acknowledgement, header.AcknowledgementBits,
                 Stopwatch.GetTimestamp());
 
-            ReadOnlySpan<byte> payload = datagram.Slice(PacketHeader.WireSizeInBytes, header.PayloadLength);
+            ReadOnlySpan<byte> payload = datagram.Slice(ProtocolConstants.HeaderSize, header.PayloadLength);
             int offset = 0;
             bool sawSnapshotChunk = false, acceptedSnapshotChunk = false, rejectedSnapshotPayload = false;
             bool sawUnknownSnapshotPayload = false;
@@ -679,7 +677,7 @@ namespace MMO.ClientCore
                     return;
                 switch (type)
                 {
-                    case MessageType.SnapshotChunk when channel == MessageChannel.StateReplication:
+                    case MessageType.SnapshotChunkHeader when channel == MessageChannel.Snapshot:
                         // The snapshot chunk header must be the first message of the datagram and
                         // appear at most once, because every replication record after it is
                         // applied against this header's frame and baseline.
@@ -705,7 +703,7 @@ namespace MMO.ClientCore
                         if (discarded)
                         {
                             DroppedIncompleteSnapshotFrames++;
-                            if ((discard.FrameFlags & SnapshotFrameFlags.SafeToHoldPresentation) != 0)
+                            if ((discard.FrameFlags & SnapshotFrameFlags.IndependentRemoteKinematics) != 0)
                                 PartialSafeSnapshotSupersessions++;
                             else UnsafeIncompleteSnapshotFrames++;
                             _incompleteSnapshotFrameTracker.RecordDiscard(in discard);
@@ -718,26 +716,26 @@ namespace MMO.ClientCore
                         acceptedSnapshotChunk = chunkResult == SnapshotChunkBeginResult.Accepted;
                         if (chunkResult == SnapshotChunkBeginResult.Invalid) rejectedSnapshotStructure = true;
                         break;
-                    case MessageType.ServerHello when channel == MessageChannel.Critical:
+                    case MessageType.ServerHello when channel == MessageChannel.Control:
                         // Control messages are only valid before a snapshot chunk header; sharing
                         // a datagram after one marks the chunk structure as rejected instead of
                         // handling the message.
                         if (sawSnapshotChunk) rejectedSnapshotStructure = true;
                         else HandleServerHello(message);
                         break;
-                    case MessageType.HandshakeRetry when channel == MessageChannel.Critical:
+                    case MessageType.HandshakeRetry when channel == MessageChannel.Control:
                         if (sawSnapshotChunk) rejectedSnapshotStructure = true;
                         else HandleHandshakeRetry(message);
                         break;
-                    case MessageType.AdmissionStatus when channel == MessageChannel.Critical:
+                    case MessageType.AdmissionStatus when channel == MessageChannel.Control:
                         if (sawSnapshotChunk) rejectedSnapshotStructure = true;
                         else HandleAdmissionStatus(message);
                         break;
-                    case MessageType.Pong when channel == MessageChannel.Critical:
+                    case MessageType.Pong when channel == MessageChannel.Control:
                         if (sawSnapshotChunk) rejectedSnapshotStructure = true;
                         else HandlePong(message);
                         break;
-                    case MessageType.PlayerSnapshot when channel == MessageChannel.StateReplication:
+                    case MessageType.PlayerSnapshot when channel == MessageChannel.Snapshot:
                         // Replication records without a preceding chunk header are structural
                         // errors; records under an ignored chunk are skipped silently without
                         // counting.
@@ -753,7 +751,7 @@ namespace MMO.ClientCore
                             announcedSnapshotEntries++;
                         }
                         break;
-                    case MessageType.PlayerSnapshotDelta when channel == MessageChannel.StateReplication:
+                    case MessageType.PlayerSnapshotDelta when channel == MessageChannel.Snapshot:
                         if (!sawSnapshotChunk) rejectedSnapshotStructure = true;
                         else if (acceptedSnapshotChunk)
                         {
@@ -766,7 +764,7 @@ namespace MMO.ClientCore
                             announcedSnapshotEntries++;
                         }
                         break;
-                    case MessageType.PlayerSemanticSnapshotDelta when channel == MessageChannel.StateReplication:
+                    case MessageType.PlayerSemanticSnapshotDelta when channel == MessageChannel.Snapshot:
                         if (!sawSnapshotChunk) rejectedSnapshotStructure = true;
                         else if (acceptedSnapshotChunk)
                         {
@@ -780,7 +778,7 @@ namespace MMO.ClientCore
                         }
                         break;
                     case MessageType.PlayerSemanticSnapshotBatch
-                        when channel == MessageChannel.StateReplication:
+                        when channel == MessageChannel.Snapshot:
                         if (!sawSnapshotChunk) rejectedSnapshotStructure = true;
                         else if (acceptedSnapshotChunk)
                         {
@@ -796,11 +794,11 @@ namespace MMO.ClientCore
                             else announcedSnapshotEntries += playerSemanticRecords;
                         }
                         break;
-                    case MessageType.CombatEvent when channel == MessageChannel.StateReplication:
+                    case MessageType.CombatEvent when channel == MessageChannel.Snapshot:
                         if (sawSnapshotChunk) rejectedSnapshotStructure = true;
                         else HandleCombatEvent(message);
                         break;
-                    case MessageType.AreaEffectSnapshot when channel == MessageChannel.StateReplication:
+                    case MessageType.AreaEffectSnapshot when channel == MessageChannel.Snapshot:
                         if (!sawSnapshotChunk) rejectedSnapshotStructure = true;
                         else if (acceptedSnapshotChunk)
                         {
@@ -813,7 +811,7 @@ namespace MMO.ClientCore
                             announcedSnapshotEntries++;
                         }
                         break;
-                    case MessageType.AreaEffectSnapshotDelta when channel == MessageChannel.StateReplication:
+                    case MessageType.AreaEffectSnapshotDelta when channel == MessageChannel.Snapshot:
                         if (!sawSnapshotChunk) rejectedSnapshotStructure = true;
                         else if (acceptedSnapshotChunk)
                         {
@@ -826,7 +824,7 @@ namespace MMO.ClientCore
                             announcedSnapshotEntries++;
                         }
                         break;
-                    case MessageType.NpcSnapshot when channel == MessageChannel.StateReplication:
+                    case MessageType.NpcSnapshot when channel == MessageChannel.Snapshot:
                         if (!sawSnapshotChunk) rejectedSnapshotStructure = true;
                         else if (acceptedSnapshotChunk)
                         {
@@ -839,7 +837,7 @@ namespace MMO.ClientCore
                             announcedSnapshotEntries++;
                         }
                         break;
-                    case MessageType.NpcSnapshotDelta when channel == MessageChannel.StateReplication:
+                    case MessageType.NpcSnapshotDelta when channel == MessageChannel.Snapshot:
                         if (!sawSnapshotChunk) rejectedSnapshotStructure = true;
                         else if (acceptedSnapshotChunk)
                         {
@@ -852,7 +850,7 @@ namespace MMO.ClientCore
                             announcedSnapshotEntries++;
                         }
                         break;
-                    case MessageType.RemoteKinematicBatch when channel == MessageChannel.StateReplication:
+                    case MessageType.RemoteKinematicBatch when channel == MessageChannel.Snapshot:
                         if (!sawSnapshotChunk) rejectedSnapshotStructure = true;
                         else if (acceptedSnapshotChunk)
                         {
@@ -871,7 +869,7 @@ namespace MMO.ClientCore
                                 // when the frame is marked safe to hold presentation; otherwise
                                 // they reach the world only through normal frame completion.
                                 bool independentFrame = (chunkHeader.FrameFlags
-                                        & SnapshotFrameFlags.SafeToHoldPresentation) != 0;
+                                        & SnapshotFrameFlags.IndependentRemoteKinematics) != 0;
                                 if (independentFrame && kinematicKind == RemoteKinematicKind.Player)
                                 {
                                     // The check is written as a subtraction so the running count
@@ -893,7 +891,7 @@ namespace MMO.ClientCore
                                         independentPlayerKinematicCount += kinematicEntries;
                                     }
                                 }
-                                else if (independentFrame && kinematicKind == RemoteKinematicKind.Npc)
+                                else if (independentFrame && kinematicKind == RemoteKinematicKind.NonPlayerCharacter)
                                 {
                                     if (kinematicEntries > _independentNpcKinematicScratch.Length
                                         - independentNpcKinematicCount)
@@ -911,7 +909,7 @@ namespace MMO.ClientCore
                             }
                         }
                         break;
-                    case MessageType.ReplicatedEntityRemove when channel == MessageChannel.Critical:
+                    case MessageType.ReplicatedEntityRemove when channel == MessageChannel.Control:
                         if (!sawSnapshotChunk) rejectedSnapshotStructure = true;
                         else if (acceptedSnapshotChunk)
                         {
@@ -925,7 +923,7 @@ namespace MMO.ClientCore
                         }
                         break;
                     case MessageType.ReplicatedEntityRemoveBatch
-                        when channel == MessageChannel.Critical:
+                        when channel == MessageChannel.Control:
                         if (!sawSnapshotChunk) rejectedSnapshotStructure = true;
                         else if (acceptedSnapshotChunk)
                         {
@@ -939,12 +937,12 @@ namespace MMO.ClientCore
                             else announcedSnapshotEntries += removalBatchEntries;
                         }
                         break;
-                    case MessageType.InteractionResult when channel == MessageChannel.Critical:
+                    case MessageType.InteractionResult when channel == MessageChannel.Control:
                         if (sawSnapshotChunk) rejectedSnapshotStructure = true;
                         else HandleInteractionResult(message);
                         break;
                     default:
-                        if (channel == MessageChannel.StateReplication)
+                        if (channel == MessageChannel.Snapshot)
                         {
                             sawUnknownSnapshotPayload = true;
                             if (!sawSnapshotChunk) rejectedSnapshotStructure = true;
@@ -988,7 +986,7 @@ namespace MMO.ClientCore
             // Independent kinematics are published per accepted chunk, before the frame as a whole
             // completes, so remote motion can advance while the rest of the frame is still
             // missing.
-            if ((_snapshotAssembler.FrameFlags & SnapshotFrameFlags.SafeToHoldPresentation) != 0)
+            if ((_snapshotAssembler.FrameFlags & SnapshotFrameFlags.IndependentRemoteKinematics) != 0)
             {
                 IndependentKinematicChunks++;
                 PublishIndependentRemoteKinematics(
@@ -1071,7 +1069,7 @@ namespace MMO.ClientCore
                 || !SnapshotDeltaCodec.TryReadPlayerDelta(
                     payload, _snapshotAssembler.ServerTick, ref baseline, out PlayerSnapshot snapshot)
                 || (SnapshotDeltaCodec.GetPlayerChangeMask(in snapshot, in baseline)
-                    & ~SnapshotDeltaCodec.PlayerSemanticChangeMask) != 0)
+                    & ~RemoteKinematicProjection.PlayerSemanticStateMask) != 0)
                 return false;
             return _snapshotAssembler.TryAddPlayerSemantic(in snapshot);
         }
@@ -1182,12 +1180,12 @@ namespace MMO.ClientCore
             entries = 0;
             kind = default;
             rejectReason = SnapshotKinematicPayloadRejectReason.None;
-            // Only the mode-aligned dictionary identity mode is accepted; any other mode is
+            // Only the sorted entity-id delta identity mode is accepted; any other mode is
             // treated as a decode failure.
             if (!RemoteKinematicBatchCodec.TryRead(
                     payload, _remoteKinematicScratch, out kind, out RemoteKinematicIdentityMode identityMode,
                     out _, out _, out _, out int count)
-                || identityMode != RemoteKinematicIdentityMode.ModeAlignedDictionary)
+                || identityMode != RemoteKinematicIdentityMode.SortedEntityIdDelta)
             {
                 rejectReason = SnapshotKinematicPayloadRejectReason.Decode;
                 return false;
@@ -1205,10 +1203,10 @@ namespace MMO.ClientCore
                 SnapshotKinematicApplyResult result = kind switch
                 {
                     RemoteKinematicKind.Player => _snapshotAssembler.TryAddPlayerKinematicDetailed(in sample),
-                    RemoteKinematicKind.Npc => _snapshotAssembler.TryAddNpcKinematicDetailed(in sample),
+                    RemoteKinematicKind.NonPlayerCharacter => _snapshotAssembler.TryAddNpcKinematicDetailed(in sample),
                     _ => SnapshotKinematicApplyResult.InvalidProjection,
                 };
-                if (result != SnapshotKinematicApplyResult.Applied)
+                if (result != SnapshotKinematicApplyResult.Accepted)
                 {
                     rejectReason = ToKinematicPayloadRejectReason(kind, result);
                     return false;
@@ -1301,7 +1299,7 @@ namespace MMO.ClientCore
                     _ => SnapshotKinematicPayloadRejectReason.PlayerProjection,
                 };
             }
-            if (kind == RemoteKinematicKind.Npc)
+            if (kind == RemoteKinematicKind.NonPlayerCharacter)
             {
                 return result switch
                 {
@@ -1343,7 +1341,7 @@ namespace MMO.ClientCore
             // Only ownership frames are copied into history and become the acknowledged baseline
             // for later delta frames; a failed copy drops the frame before anything is published.
             bool ownershipFrame = (_snapshotAssembler.FrameFlags
-                & SnapshotFrameFlags.Ownership) != 0;
+                & SnapshotFrameFlags.AcknowledgementRequested) != 0;
             if (ownershipFrame)
             {
                 SnapshotStateFrame destination = _snapshotHistory.GetOrCreate(
@@ -1381,9 +1379,9 @@ namespace MMO.ClientCore
             {
                 NpcSnapshot npc = _snapshotAssembler.GetNpc(index);
                 _latestNpcs[index] = npc;
-                // A collidable NPC that maps to an arena door sets that door's bit; for example
+                // An open NPC door that maps to an arena door sets that door's bit; for example
                 // door index 3 sets bit value 8.
-                if ((npc.Flags & NpcSnapshotFlags.Collidable) != 0
+                if ((npc.Flags & NpcFlags.DoorOpen) != 0
                     && CombatLabArena.TryGetDoorIndex(npc.EntityId, out int doorIndex))
                     doorMask |= (ushort)(1 << doorIndex);
             }
@@ -1530,7 +1528,7 @@ namespace MMO.ClientCore
         {
             // Pins must be nonzero and either an NPC or a player; anything else becomes the empty
             // pin.
-            if (entityId.Value == 0 || (entityId.Kind != CombatEntityKind.Npc
+            if (entityId.Value == 0 || (entityId.Kind != CombatEntityKind.NonPlayerCharacter
                     && entityId.Kind != CombatEntityKind.Player))
                 return default;
             return entityId;
@@ -1571,7 +1569,7 @@ namespace MMO.ClientCore
             if (!_hasPredictedLocalMovement) return;
 
             MovementSimulator.Step(ref _predictedLocalMovement, in input,
-                _predictionTimeline.TakeNextTick(), blockerOpenMask: _arenaOpenDoorMask);
+                _predictionTimeline.TakeNextTick(), openDoorMask: _arenaOpenDoorMask);
             _predictionHistory[slot] = new PredictionEntry(command.Sequence,
                 command.PredictedServerTick, input, _predictedLocalMovement, true);
         }
@@ -1605,7 +1603,7 @@ namespace MMO.ClientCore
 
                 MovementInput input = entry.Input;
                 MovementSimulator.Step(ref _predictedLocalMovement, in input,
-                    _predictionTimeline.TakeNextTick(), blockerOpenMask: _arenaOpenDoorMask);
+                    _predictionTimeline.TakeNextTick(), openDoorMask: _arenaOpenDoorMask);
                 _predictionHistory[slot] = new PredictionEntry(entry.Sequence, entry.PredictedServerTick,
                     entry.Input, _predictedLocalMovement, true);
             }
@@ -1667,12 +1665,12 @@ namespace MMO.ClientCore
             PortalTraversalSerial = snapshot.PortalTraversalSerial,
             PortalCooldownTicksRemaining = snapshot.PortalCooldownTicks,
             LastPortalYawDelta = snapshot.LastPortalYawDelta,
-            IsGrounded = (snapshot.MovementFlags & PlayerSnapshotFlags.Grounded) != 0,
-            IsClimbing = (snapshot.MovementFlags & PlayerSnapshotFlags.Climbing) != 0,
+            IsGrounded = (snapshot.MovementFlags & MovementStateFlags.Grounded) != 0,
+            IsClimbing = (snapshot.MovementFlags & MovementStateFlags.Climbing) != 0,
             SafePositionXMillimetres = snapshot.PositionXMillimetres,
             SafePositionYMillimetres = snapshot.PositionYMillimetres,
             SafePositionZMillimetres = snapshot.PositionZMillimetres,
-            HasSafePosition = (snapshot.MovementFlags & PlayerSnapshotFlags.Grounded) != 0
+            HasSafePosition = (snapshot.MovementFlags & MovementStateFlags.Grounded) != 0
                 && MovementBaseState.GetHandle(snapshot.MovementFlags) == 0,
             MoveSpeedMultiplierPermille = snapshot.MoveSpeedMultiplierPermille,
             DashDirectionXMillionths = snapshot.DashDirectionXMillionths,
