@@ -72,9 +72,9 @@ namespace MMO.Client
             _profiler = profiler ?? throw new ArgumentNullException(nameof(profiler));
         }
 
-        public ClientDiagnosticsView View { get; private set; } = ClientDiagnosticsView.Hidden;
+        public ClientDiagnosticsView View { get; private set; } = ClientDiagnosticsView.Off;
 
-        public bool IsVisible => View != ClientDiagnosticsView.Hidden;
+        public bool IsVisible => View != ClientDiagnosticsView.Off;
 
         /// <summary>
         /// Bounded, display-only diagnostics history.
@@ -88,14 +88,14 @@ namespace MMO.Client
             ClientDiagnosticsView previous = View;
             View = ClientDiagnosticsHistory.Next(View);
 
-            if (previous == ClientDiagnosticsView.Hidden)
+            if (previous == ClientDiagnosticsView.Off)
             {
                 // Opening from Hidden starts a fresh history and baseline, so the first sample
                 // never compares against counters from an older session.
                 ResetSampling(clearHistory: true);
                 _profiler.SetEnabled(true);
             }
-            else if (View == ClientDiagnosticsView.Hidden)
+            else if (View == ClientDiagnosticsView.Off)
             {
                 _profiler.SetEnabled(false);
                 // The history stays when hiding, but the baseline goes, so reopening takes one
@@ -106,7 +106,7 @@ namespace MMO.Client
 
         public void Reset()
         {
-            View = ClientDiagnosticsView.Hidden;
+            View = ClientDiagnosticsView.Off;
             _profiler.SetEnabled(false);
             ResetSampling(clearHistory: true);
         }
@@ -191,12 +191,12 @@ namespace MMO.Client
                 + frozenSampleDelta;
 
             var sample = new ClientDiagnosticsSample(
-                realtimeSeconds: realtimeSeconds,
-                averageFrameMilliseconds: averageFrameMs,
+                timestampSeconds: realtimeSeconds,
+                frameMilliseconds: averageFrameMs,
                 worstFrameMilliseconds: _worstFrameSeconds * 1000f,
                 managedHeapMebibytes: GC.GetTotalMemory(false) / (1024f * 1024f),
-                packetRttMilliseconds: client?.PacketRttMilliseconds ?? 0,
-                pingRttMilliseconds: client?.PingRttMilliseconds ?? 0,
+                packetRttMilliseconds: (float)(client?.PacketRttMilliseconds ?? 0),
+                pingRttMilliseconds: (float)(client?.PingRttMilliseconds ?? 0),
                 receivedKibibytesPerSecond: Rate(receivedBytes, _receivedBytes, hasComparableBaseline, interval) / 1024f,
                 sentKibibytesPerSecond: Rate(sentBytes, _sentBytes, hasComparableBaseline, interval) / 1024f,
                 receivedDatagramsPerSecond: Rate(receivedDatagrams, _receivedDatagrams, hasComparableBaseline, interval),

@@ -397,7 +397,7 @@ public sealed class DevelopmentCombatLabArenaView : MonoBehaviour
         {
             ArenaSolidPurpose.Platform => _platformMaterial,
             ArenaSolidPurpose.Stairs => _platformMaterial,
-            ArenaSolidPurpose.Stair => _stepMaterial,
+            ArenaSolidPurpose.Step => _stepMaterial,
             ArenaSolidPurpose.MovingCrossing => _hazardMaterial,
             ArenaSolidPurpose.Elevator => _hazardMaterial,
             _ => _wallMaterial

@@ -144,7 +144,7 @@ namespace MMO.Client
                 return string.Empty;
             }
         }
-        public ClientDiagnosticsView DiagnosticsView => _diagnosticsOverlay?.View ?? ClientDiagnosticsView.Hidden;
+        public ClientDiagnosticsView DiagnosticsView => _diagnosticsOverlay?.View ?? ClientDiagnosticsView.Off;
         public ulong RuntimeHudDrawCalls => _runtimeHudDrawCalls;
         public ClientPhaseTimings LatestClientPhaseTimings => _diagnosticsOverlay?.History.Latest.PhaseTimings ?? default;
         public bool IsShowingConnectionFailure => _connectionFailureDialog != null && _connectionFailureDialog.IsVisible;
@@ -239,7 +239,7 @@ namespace MMO.Client
                 _clientProfiler.BeginPhase(ClientProfilerPhase.Input);
                 CaptureFrameInput();
                 UpdateNetworkClient();
-                _clientProfiler.BeginPhase(ClientProfilerPhase.EffectPresentation);
+                _clientProfiler.BeginPhase(ClientProfilerPhase.CombatAndInteraction);
                 DrainCombatEvents();
                 DrainInteractionResults();
             }
@@ -259,9 +259,9 @@ namespace MMO.Client
 
         private void UpdateNetworkClient()
         {
-            _clientProfiler.BeginPhase(ClientProfilerPhase.NetworkPoll);
+            _clientProfiler.BeginPhase(ClientProfilerPhase.NetworkReceive);
             _client.Poll(256);
-            _clientProfiler.BeginPhase(ClientProfilerPhase.Simulation);
+            _clientProfiler.BeginPhase(ClientProfilerPhase.SimulationAndSend);
             UpdateDesiredFacing();
             _tickAccumulator += Time.unscaledDeltaTime;
             // Runs at most MaximumCatchUpTicksPerFrame (4) fixed ticks per frame. At 60 Hz a 0.1 s
@@ -296,16 +296,16 @@ namespace MMO.Client
                 _tickAccumulator %= FixedTickSeconds;
             }
 
-            _clientProfiler.BeginPhase(ClientProfilerPhase.RenderSync);
+            _clientProfiler.BeginPhase(ClientProfilerPhase.Replication);
             ApplyReplicatedPlayers();
             PreparePendingPlayerCombatVisuals();
             PrepareAreaEffectViewPool();
             PrepareFloatingCombatTextPool();
             _clientProfiler.BeginPhase(ClientProfilerPhase.LocalPrediction);
             ApplyLocalPrediction();
-            _clientProfiler.BeginPhase(ClientProfilerPhase.RemotePresentation);
+            _clientProfiler.BeginPhase(ClientProfilerPhase.Presentation);
             UpdateRemotePresentation();
-            _clientProfiler.BeginPhase(ClientProfilerPhase.ErrorHandling);
+            _clientProfiler.BeginPhase(ClientProfilerPhase.ConnectionHealth);
             EvaluateConnectionHealth();
         }
 
@@ -458,8 +458,8 @@ namespace MMO.Client
             Keyboard keyboard = Keyboard.current;
             if (keyboard != null)
             {
-                if (keyboard.spaceKey.wasPressedThisFrame) _latchedButtons |= MovementButtons.Jump;
-                if (keyboard.leftCtrlKey.wasPressedThisFrame || keyboard.rightCtrlKey.wasPressedThisFrame) _latchedButtons |= MovementButtons.Sprint;
+                if (keyboard.spaceKey.wasPressedThisFrame) _latchedButtons |= MovementButtons.JumpPressed;
+                if (keyboard.leftCtrlKey.wasPressedThisFrame || keyboard.rightCtrlKey.wasPressedThisFrame) _latchedButtons |= MovementButtons.DashPressed;
                 if (keyboard.digit1Key.wasPressedThisFrame || keyboard.numpad1Key.wasPressedThisFrame)
                 {
                     if (!_isGroundTargeting && _client != null && _client.IsConnected)
@@ -856,23 +856,23 @@ namespace MMO.Client
                 // Only damage events with a non-zero amount are shown. Events relevant to the
                 // player display on the local view and take precedence over the actor-relevant
                 // cases below.
-                if (combat.Outcome != DamageOutcome.Damaged || combat.Amount == 0) continue;
-                int amount = combat.Amount;
-                if ((observed.Perspective & CombatEventPerspective.PlayerRelevant) != 0 &&
+                if (combat.Outcome != DamageOutcome.Applied || combat.Amount == 0) continue;
+                ushort amount = combat.Amount;
+                if ((observed.Perspective & CombatEventPerspective.DamageTaken) != 0 &&
                     _playerViews.TryGetValue(_client.ConnectionId, out DevelopmentPlayerView localView))
                 {
                     localView.ShowDamage(amount, true);
                     continue;
                 }
-                if ((observed.Perspective & CombatEventPerspective.ActorRelevant) != 0 &&
+                if ((observed.Perspective & CombatEventPerspective.DamageDealt) != 0 &&
                     combat.Target.Kind == CombatEntityKind.Player &&
                     _playerViews.TryGetValue(combat.Target.Value, out DevelopmentPlayerView remoteView))
                 {
                     remoteView.ShowDamage(amount, false);
                     continue;
                 }
-                if ((observed.Perspective & CombatEventPerspective.ActorRelevant) != 0 &&
-                    combat.Target.Kind == CombatEntityKind.Npc &&
+                if ((observed.Perspective & CombatEventPerspective.DamageDealt) != 0 &&
+                    combat.Target.Kind == CombatEntityKind.NonPlayerCharacter &&
                     _npcViews.TryGetValue(combat.Target.Value, out DevelopmentNpcView npcView))
                 {
                     npcView.ShowDamage(amount, false);
@@ -962,7 +962,7 @@ namespace MMO.Client
                 _lastServerResponseAt = now;
                 AdmissionStatus status = _client.LatestAdmissionStatus;
                 if (status.Kind == AdmissionKind.Login &&
-                    status.State == AdmissionState.ClientIncompatible)
+                    status.State == AdmissionState.RejectedIncompatibleWorld)
                 {
                     PresentConnectionFailure(
                         "Spielversion nicht kompatibel",
@@ -971,7 +971,7 @@ namespace MMO.Client
                     return;
                 }
                 if (status.Kind == AdmissionKind.Login &&
-                    status.State == AdmissionState.QueueFull)
+                    status.State == AdmissionState.RejectedCapacity)
                 {
                     PresentConnectionFailure(
                         "Login-Warteschlange voll",
@@ -986,7 +986,7 @@ namespace MMO.Client
                     _connectionFailureDialog.ShowQueue(in status);
                 }
                 if (status.Kind == AdmissionKind.Login &&
-                    status.State == AdmissionState.Draining)
+                    status.State == AdmissionState.RejectedUnavailable)
                 {
                     PresentConnectionFailure(
                         "Login vorübergehend nicht verfügbar",
@@ -1313,8 +1313,8 @@ namespace MMO.Client
             _cameraController.SetPointerInteractionBlocked(inRange);
             _interactionCursor.SetState(_hoveredInteractionTarget == null
                 ? DevelopmentInteractionCursorState.Default
-                : inRange ? DevelopmentInteractionCursorState.Interactable
-                    : DevelopmentInteractionCursorState.UnavailableTooFar);
+                : inRange ? DevelopmentInteractionCursorState.Available
+                    : DevelopmentInteractionCursorState.OutOfRange);
 
             if (inRange && mouse.rightButton.wasPressedThisFrame && _client != null && _client.IsConnected)
             {
@@ -1569,9 +1569,9 @@ namespace MMO.Client
                 string npcName = _npcViews.TryGetValue(result.NpcEntityId, out DevelopmentNpcView view)
                     ? view.SelectionTarget.DisplayName
                     : $"NPC {result.NpcEntityId}";
-                if (result.Outcome == InteractionOutcome.Opened)
+                if (result.Outcome == InteractionOutcome.Success)
                 {
-                    if (result.InteractionKind == NpcInteractionKind.OpenablePortal)
+                    if (result.InteractionKind == NpcInteractionKind.Door)
                     {
                         _interactionWindowOpen = false;
                         _interactionStatusMessage = npcName + " wurde umgeschaltet.";
@@ -1589,9 +1589,9 @@ namespace MMO.Client
                 {
                     string reason = result.Outcome switch
                     {
-                        InteractionOutcome.TooFar => "Die Figur ist zu weit entfernt.",
-                        InteractionOutcome.LineBlocked => "Die Sichtlinie zur Figur ist blockiert.",
-                        InteractionOutcome.ActionUnavailable => "Diese Figur bietet diese Interaktion nicht an.",
+                        InteractionOutcome.OutOfRange => "Die Figur ist zu weit entfernt.",
+                        InteractionOutcome.Obstructed => "Die Sichtlinie zur Figur ist blockiert.",
+                        InteractionOutcome.NotInteractable => "Diese Figur bietet diese Interaktion nicht an.",
                         _ => "Die Figur ist nicht mehr verfügbar."
                     };
                     _interactionStatusMessage = reason;
@@ -1639,7 +1639,7 @@ namespace MMO.Client
             GUILayout.BeginArea(new Rect(windowRect.x + 18f, windowRect.y + 14f, windowRect.width - 36f, windowRect.height - 28f));
             GUILayout.Label($"<b>{_openInteractionNpcName}</b>", RichLabelStyle);
             GUILayout.Space(8f);
-            if (_openInteractionKind == NpcInteractionKind.Merchant)
+            if (_openInteractionKind == NpcInteractionKind.Shop)
             {
                 GUILayout.Label("Händler-Testfenster – serverautoritativ geöffnet");
                 GUILayout.Button("Übungsaxt – 0 Gold (noch ohne Inventarsystem)");

@@ -71,7 +71,7 @@ namespace MMO.Client
             HasMotionBearingState = snapshot.VelocityXMillimetresPerTick != 0
                 || snapshot.VelocityYMillimetresPerTick != 0
                 || snapshot.VelocityZMillimetresPerTick != 0;
-            _isDoorOpen = (snapshot.Flags & (uint)NpcStateFlags.DoorOpen) != 0;
+            _isDoorOpen = (snapshot.Flags & NpcFlags.DoorOpen) != 0;
             // The solid collider follows server state at once, not the sliding panel, so an
             // opening door stops blocking before it visibly finishes moving.
             if (_doorSolidCollider != null) _doorSolidCollider.enabled = !_isDoorOpen;
@@ -162,7 +162,7 @@ namespace MMO.Client
             _healthMaterial = CreateMaterial(unlitShader, new Color(0.12f, 0.9f, 0.28f));
             _healthBackgroundMaterial = CreateMaterial(unlitShader, new Color(0.08f, 0.08f, 0.1f));
 
-            _isDoor = snapshot.Archetype == NpcArchetype.ObstacleDoor;
+            _isDoor = snapshot.Archetype == NpcArchetype.Door;
             var body = GameObject.CreatePrimitive(_isDoor ? PrimitiveType.Cube : snapshot.Archetype == NpcArchetype.HostileTarget ? PrimitiveType.Cylinder : PrimitiveType.Capsule);
             body.name = "Body";
             body.transform.SetParent(transform, false);
@@ -299,7 +299,7 @@ namespace MMO.Client
                 NpcArchetype.NeutralPillar => new Color(0.12f, 0.72f, 0.30f),
                 NpcArchetype.AggressiveCube => new Color(0.58f, 0.24f, 0.90f),
                 NpcArchetype.HostileTarget => new Color(0.55f, 0.30f, 0.12f),
-                NpcArchetype.ObstacleDoor => new Color(0.18f, 0.42f, 0.64f),
+                NpcArchetype.Door => new Color(0.18f, 0.42f, 0.64f),
                 _ => new Color(0.85f, 0.16f, 0.12f),
             };
 
@@ -309,7 +309,7 @@ namespace MMO.Client
                 NpcArchetype.NeutralPillar => new Color(1.00f, 0.82f, 0.08f),
                 NpcArchetype.AggressiveCube => new Color(0.22f, 0.90f, 1.00f),
                 NpcArchetype.HostileTarget => new Color(0.82f, 0.72f, 0.48f),
-                NpcArchetype.ObstacleDoor => new Color(1.00f, 0.70f, 0.12f),
+                NpcArchetype.Door => new Color(1.00f, 0.70f, 0.12f),
                 _ => new Color(0.1f, 0.1f, 0.12f),
             };
 

@@ -90,7 +90,7 @@ public sealed class DevelopmentPlayerView : MonoBehaviour
                 : MovementBaseState.GetHandle(snapshot.MovementFlags);
             _localIsGrounded = usePredictedMovement
                 ? predictedMovement.IsGrounded
-                : (snapshot.MovementFlags & MovementFlags.Grounded) != 0;
+                : (snapshot.MovementFlags & MovementStateFlags.Grounded) != 0;
             uint traversalSerial = usePredictedMovement ? predictedMovement.PortalTraversalSerial : snapshot.PortalTraversalSerial;
             // Only the discrete serial replaces continuous smoothing. Movement Grounded/Falling
             // is the ordinary bounded path used for gravity and soft snap-down.
@@ -133,7 +133,7 @@ public sealed class DevelopmentPlayerView : MonoBehaviour
         _abilityOriginZMillimetres = snapshot.AbilityOriginZMillimetres;
         // Only a nonzero activation of the ground arc is passed to the anchor tracker; 0 means no
         // activation.
-        if (snapshot.AbilityId == AbilityId.GroundArcTelegraph && snapshot.AbilityActivationId != 0)
+        if (snapshot.AbilityId == AbilityId.AxeSwipe && snapshot.AbilityActivationId != 0)
         {
             _telegraphAnchorTracker.Observe(snapshot.AbilityActivationId, snapshot.AbilitySpatialMode);
         }
@@ -406,9 +406,9 @@ public sealed class DevelopmentPlayerView : MonoBehaviour
         // progress 0.5; tick 1063 is rising with opacity 0.5. A presentation tick of zero or below
         // falls back to the last snapshot tick.
         double elapsed = (_abilityPresentationTick > 0.0d ? _abilityPresentationTick : _serverTick) - _abilityStartTick;
-        bool active = _activeAbilityId == AbilityId.GroundArcTelegraph && _abilityActivationId != 0 && elapsed >= 0.0d && elapsed < 60.0d;
+        bool active = _activeAbilityId == AbilityId.AxeSwipe && _abilityActivationId != 0 && elapsed >= 0.0d && elapsed < 60.0d;
         double riseElapsed = elapsed - 60.0d;
-        bool rising = _activeAbilityId == AbilityId.GroundArcTelegraph && _abilityActivationId != 0 && riseElapsed >= 0.0d && riseElapsed < 6.0d;
+        bool rising = _activeAbilityId == AbilityId.AxeSwipe && _abilityActivationId != 0 && riseElapsed >= 0.0d && riseElapsed < 6.0d;
         bool reserveTelegraph = active || rising;
         // The telegraph object is built lazily on the first frame that needs it; once it exists it
         // keeps being updated so SetState can hide it after the fade.
@@ -481,7 +481,7 @@ public sealed class DevelopmentPlayerView : MonoBehaviour
         // from -95 to 95 degrees over 24 ticks, e.g. 12 ticks into the swing gives 0. Outside that
         // window it rests at -55 degrees.
         double swipeElapsed = (_abilityPresentationTick > 0.0d ? _abilityPresentationTick : _serverTick) - _abilityStartTick - 60.0d;
-        if (_abilityActivationId != 0 && _activeAbilityId == AbilityId.GroundArcTelegraph && swipeElapsed >= 0.0d && swipeElapsed < 24.0d)
+        if (_abilityActivationId != 0 && _activeAbilityId == AbilityId.AxeSwipe && swipeElapsed >= 0.0d && swipeElapsed < 24.0d)
         {
             float t = Mathf.Clamp01((float)(swipeElapsed / 24.0d));
             targetAngle = Mathf.Lerp(-95.0f, 95.0f, t);

@@ -60,15 +60,15 @@ namespace MMO.Client
         public void InitializeNpc(in NpcSnapshot snapshot)
         {
             Initialize(
-                new CombatEntityId(CombatEntityKind.Npc, snapshot.EntityId),
+                new CombatEntityId(CombatEntityKind.NonPlayerCharacter, snapshot.EntityId),
                 GetNpcDisplayName(snapshot.Archetype, snapshot.EntityId),
                 snapshot.MaximumHealth,
-                (snapshot.Flags & NpcSnapshotFlags.Targetable) != 0,
-                (snapshot.Flags & NpcSnapshotFlags.Attackable) != 0,
+                (snapshot.Flags & NpcFlags.Targetable) != 0,
+                (snapshot.Flags & NpcFlags.Attackable) != 0,
                 snapshot.InteractionKind);
             // Doors get a box sized from the arena door data in place of the capsule that
             // Initialize just added.
-            if (snapshot.Archetype == NpcArchetype.CombatLabDoor &&
+            if (snapshot.Archetype == NpcArchetype.Door &&
                 CombatLabArena.TryGetDoorIndex(snapshot.EntityId, out int doorIndex))
             {
                 // Remove the capsule fallback and select the door volume instead.
@@ -102,8 +102,8 @@ namespace MMO.Client
         {
             Health = snapshot.Health;
             MaximumHealth = snapshot.MaximumHealth;
-            IsTargetable = (snapshot.Flags & NpcSnapshotFlags.Targetable) != 0;
-            IsAttackable = (snapshot.Flags & NpcSnapshotFlags.Attackable) != 0;
+            IsTargetable = (snapshot.Flags & NpcFlags.Targetable) != 0;
+            IsAttackable = (snapshot.Flags & NpcFlags.Attackable) != 0;
             InteractionKind = snapshot.InteractionKind;
             if (_selectionCollider != null)
             {
@@ -147,8 +147,8 @@ namespace MMO.Client
                 NpcArchetype.Merchant => "Mara – Händlerin",
                 NpcArchetype.Auctioneer => "Oskar – Auktionator",
                 NpcArchetype.TrainingDummy => $"Trainingspuppe {entityId - 1100ul}",
-                NpcArchetype.PatrolRunner => $"Kampfläufer {entityId - 1200ul}",
-                NpcArchetype.CombatLabDoor => $"Testtür {entityId - 1300ul}",
+                NpcArchetype.Wanderer => $"Kampfläufer {entityId - 1200ul}",
+                NpcArchetype.Door => $"Testtür {entityId - 1300ul}",
                 _ => $"NPC {entityId}"
             };
         }

@@ -27,7 +27,10 @@ namespace MMO.Shared.Protocol
         Auctioneer = 2,
         TrainingDummy = 3,
         Wanderer = 4,
-        Door = 5
+        Door = 5,
+        HostileTarget = 6,
+        NeutralPillar = 7,
+        AggressiveCube = 8
     }
 
     public enum NpcInteractionKind : byte

@@ -10,6 +10,9 @@ namespace MMO.Shared.Simulation
         Step = 2,
         Ceiling = 3,
         ThinWall = 4,
-        Ledge = 5
+        Ledge = 5,
+        Stairs = 6,
+        MovingCrossing = 7,
+        Elevator = 8
     }
 }
