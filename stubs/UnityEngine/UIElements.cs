@@ -30,6 +30,18 @@ namespace UnityEngine.UIElements
             }
             return false;
         }
+
+        /// <summary>Host side: the text of every displayed element of enabled documents on active objects.</summary>
+        public static List<string> ShownText()
+        {
+            var texts = new List<string>();
+            foreach (GameObject gameObject in EngineLoop.GameObjects)
+            {
+                UIDocument document = gameObject.GetComponent<UIDocument>();
+                if (document != null && document.enabled && gameObject.activeInHierarchy) document.rootVisualElement.CollectShownText(texts);
+            }
+            return texts;
+        }
     }
 
     public sealed class PanelSettings : ScriptableObject
@@ -77,6 +89,13 @@ namespace UnityEngine.UIElements
             if (_parent == null) return;
             _parent._children.Remove(this);
             _parent._children.Add(this);
+        }
+
+        internal void CollectShownText(List<string> texts)
+        {
+            if (style.display.value == DisplayStyle.None) return;
+            if (this is TextElement element && !string.IsNullOrEmpty(element.text)) texts.Add(element.text);
+            foreach (VisualElement child in _children) child.CollectShownText(texts);
         }
 
         internal VisualElement FindShown(string elementName)
