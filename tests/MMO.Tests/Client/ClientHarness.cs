@@ -21,10 +21,12 @@ public class EngineCollection
 /// </summary>
 internal sealed class ClientHarness : IDisposable
 {
-    private readonly Stopwatch _clock = Stopwatch.StartNew();
+    /// <summary>The engine's clock runs from process start, as realtimeSinceStartup does.</summary>
+    private static readonly Stopwatch Clock = Stopwatch.StartNew();
     private double _previous;
 
-    public ClientHarness(bool startServer = true, string address = "127.0.0.1", float connectionTimeoutSeconds = 4f)
+    public ClientHarness(bool startServer = true, string address = "127.0.0.1", float connectionTimeoutSeconds = 4f,
+        int port = 9)
     {
         Keyboard.current = new Keyboard();
         Mouse.current = new Mouse();
@@ -37,8 +39,9 @@ internal sealed class ClientHarness : IDisposable
         ClientObject.SetActive(false);
         Client = ClientObject.AddComponent<DevelopmentNetworkClientBehaviour>();
         SetField("_serverAddress", address);
-        SetField("_serverPort", Server?.Port ?? 9);
+        SetField("_serverPort", Server?.Port ?? port);
         SetField("_connectionTimeoutSeconds", connectionTimeoutSeconds);
+        SetTime();
         ClientObject.SetActive(true);
     }
 
@@ -81,13 +84,18 @@ internal sealed class ClientHarness : IDisposable
 
     private void RunFrame()
     {
-        double wait = _previous + 1.0 / 60.0 - _clock.Elapsed.TotalSeconds;
+        double wait = _previous + 1.0 / 60.0 - Clock.Elapsed.TotalSeconds;
         if (wait > 0) Thread.Sleep(TimeSpan.FromSeconds(wait));
-        double now = _clock.Elapsed.TotalSeconds;
-        Time.unscaledDeltaTime = (float)(now - _previous);
+        SetTime();
+        EngineLoop.RunFrame();
+    }
+
+    private void SetTime()
+    {
+        double now = Clock.Elapsed.TotalSeconds;
+        Time.unscaledDeltaTime = _previous == 0 ? 0f : (float)(now - _previous);
         Time.unscaledTime = (float)now;
         Time.realtimeSinceStartupAsDouble = now;
         _previous = now;
-        EngineLoop.RunFrame();
     }
 }
