@@ -85,7 +85,7 @@ internal sealed class DevelopmentWorld
         _npcs.Add(new DevelopmentNpc(1102, x + 1000, z + 3500, 100, NpcArchetype.TrainingDummy, NpcInteractionKind.None, dummy));
         ArenaDoor door = CombatLabArena.GetDoor(0);
         _npcs.Add(new DevelopmentNpc(door.EntityId, door.CentreXMillimetres, door.CentreZMillimetres, 0, NpcArchetype.Door,
-            NpcInteractionKind.Door, NpcFlags.Interactable));
+            NpcInteractionKind.Door, NpcFlags.Targetable | NpcFlags.Interactable));
     }
 
     public BenchmarkStationDefinition Spawn { get; }
