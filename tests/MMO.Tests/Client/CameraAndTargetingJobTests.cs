@@ -61,7 +61,7 @@ public class CameraAndTargetingJobTests
     {
         using var harness = new ClientHarness();
         Assert.True(harness.Connect());
-        Click(harness, ScreenPoint(GameObject.Find("NPC_1101_TrainingDummy").transform.position + Vector3.up * 1.15f));
+        Click(harness, ClientInput.ScreenPoint(GameObject.Find("NPC_1101_TrainingDummy").transform.position + Vector3.up * 1.15f));
         Assert.Contains("<b>Ziel</b>\nTrainingspuppe 1", harness.Hud);
         Assert.Equal(new CombatEntityId(CombatEntityKind.NonPlayerCharacter, 1101), harness.Server!.LastInput.ReplicationTarget);
 
@@ -90,19 +90,6 @@ public class CameraAndTargetingJobTests
         Click(harness, new Vector2(640f, 100f));
         Assert.Contains("<b>Ziel</b>\n–", harness.Hud);
         Assert.Equal(default, harness.Server!.LastInput.ReplicationTarget);
-    }
-
-    /// <summary>
-    /// The pixel that Camera.ScreenPointToRay maps onto the point: the stand-in's 60° vertical
-    /// perspective, inverted.
-    /// </summary>
-    private static Vector2 ScreenPoint(Vector3 world)
-    {
-        Vector3 local = Camera.main.transform.InverseTransformPoint(world);
-        float tangent = Mathf.Tan(30f * Mathf.Deg2Rad);
-        float aspect = Screen.width / (float)Screen.height;
-        return new Vector2((local.x / local.z / (tangent * aspect) + 1f) * 0.5f * Screen.width,
-            (local.y / local.z / tangent + 1f) * 0.5f * Screen.height);
     }
 
     private static void Click(ClientHarness harness, Vector2 position)

@@ -99,3 +99,33 @@ internal sealed class ClientHarness : IDisposable
         _previous = now;
     }
 }
+
+/// <summary>Input steps of the client tests: a one-frame press, and where a world point shows on the screen.</summary>
+internal static class ClientInput
+{
+    public static DevelopmentPlayerView ConnectLocalPlayer(ClientHarness harness)
+    {
+        Assert.True(harness.Connect());
+        Assert.True(harness.RunUntil(() => harness.GetField<DevelopmentPlayerView>("_localPlayerView") != null));
+        harness.RunFrames(2);
+        return harness.GetField<DevelopmentPlayerView>("_localPlayerView");
+    }
+
+    /// <summary>Holds the key or button for one frame.</summary>
+    public static void Press(ClientHarness harness, ButtonControl control)
+    {
+        control.SetPressed(true);
+        harness.RunFrames(1);
+        control.SetPressed(false);
+    }
+
+    /// <summary>The pixel (origin bottom left) of a world point, from the main camera's pose and its 60° view.</summary>
+    public static Vector2 ScreenPoint(Vector3 world)
+    {
+        Vector3 local = Camera.main.transform.InverseTransformPoint(world);
+        float tangent = Mathf.Tan(30f * Mathf.Deg2Rad);
+        return new Vector2(
+            (local.x / local.z / (tangent * Screen.width / Screen.height) + 1f) * 0.5f * Screen.width,
+            (local.y / local.z / tangent + 1f) * 0.5f * Screen.height);
+    }
+}
