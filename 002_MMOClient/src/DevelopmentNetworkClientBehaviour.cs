@@ -469,6 +469,10 @@ namespace MMO.Client
                 {
                     if (_client != null && _client.IsConnected) BeginGroundTargeting();
                 }
+                if (!_isGroundTargeting && keyboard.escapeKey.wasPressedThisFrame && _interactionWindowOpen)
+                {
+                    _interactionWindowOpen = false;
+                }
                 if (_isGroundTargeting && keyboard.escapeKey.wasPressedThisFrame) EndGroundTargeting();
                 if (!_isGroundTargeting && keyboard.tabKey.wasPressedThisFrame) CycleTabTarget();
                 if (!_isGroundTargeting && keyboard.fKey.wasPressedThisFrame)
@@ -476,13 +480,10 @@ namespace MMO.Client
                     bool shift = keyboard.leftShiftKey.isPressed || keyboard.rightShiftKey.isPressed;
                     HandleFocusKey(shift);
                 }
-                if (!_isGroundTargeting && keyboard.escapeKey.wasPressedThisFrame && _interactionWindowOpen)
-                {
-                    _interactionWindowOpen = false;
-                }
             }
+            bool wasGroundTargeting = _isGroundTargeting;
             UpdateGroundTargeting();
-            UpdateUnitPointerInteraction();
+            if (!wasGroundTargeting) UpdateUnitPointerInteraction();
         }
 
 

@@ -65,7 +65,8 @@ public class CombatJobTests
         Assert.DoesNotContain("Frozen Rain: LMB place", harness.Hud);
         Assert.False(indicator.gameObject.activeSelf);
 
-        Mouse.current.position.SetValue(ClientInput.ScreenPoint(new Vector3(0f, 0f, 3f)));
+        // A right click that cancels the placement over the merchant in range does not interact with her.
+        Mouse.current.position.SetValue(ClientInput.ScreenPoint(new Vector3(-2.5f, 0.6f, 1.5f)));
         ClientInput.Press(harness, Keyboard.current.digit2Key);
         Assert.Contains("Frozen Rain: LMB place", harness.Hud);
         ClientInput.Press(harness, Mouse.current.rightButton);
@@ -73,7 +74,20 @@ public class CombatJobTests
         Assert.False(indicator.gameObject.activeSelf);
 
         harness.RunFrames(10);
-        Assert.Equal(0UL, harness.Server!.ReceivedAbilityCommands);
+        Assert.Equal((0UL, 0UL), (harness.Server!.ReceivedAbilityCommands, harness.Server.ReceivedInteractionRequests));
+
+        // An Esc that cancels the placement leaves the merchant's window open; the next Esc closes it.
+        ClientInput.Press(harness, Mouse.current.rightButton);
+        Assert.True(harness.RunUntil(() => harness.Hud.Contains("Händler-Testfenster"), 60));
+        Mouse.current.position.SetValue(ClientInput.ScreenPoint(new Vector3(0f, 0f, 3f)));
+        ClientInput.Press(harness, Keyboard.current.digit2Key);
+        ClientInput.Press(harness, Keyboard.current.escapeKey);
+        harness.RunFrames(1);
+        Assert.DoesNotContain("Frozen Rain: LMB place", harness.Hud);
+        Assert.Contains("Händler-Testfenster", harness.Hud);
+        ClientInput.Press(harness, Keyboard.current.escapeKey);
+        harness.RunFrames(1);
+        Assert.DoesNotContain("Händler-Testfenster", harness.Hud);
     }
 
     [Fact]
