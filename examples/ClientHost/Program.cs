@@ -77,8 +77,8 @@ Console.WriteLine($"Visible players: {snapshot.VisiblePlayers} | NPCs: {snapshot
                   $"held/interpolated/extrapolated/frozen/unavailable: {snapshot.HeldPresentationSamples}/" +
                   $"{snapshot.InterpolatedPresentationSamples}/{snapshot.ExtrapolatedPresentationSamples}/" +
                   $"{snapshot.FrozenPresentationSamples}/{snapshot.UnavailablePresentationSamples}");
-// Disabling the client sends its SessionClose, as leaving play mode does.
-clientObject.SetActive(false);
+// Ends the session as quitting the application does: OnApplicationQuit sends the client's SessionClose.
+EngineLoop.Shutdown();
 
 static void Apply(string[] action, List<ButtonControl> releaseNextFrame)
 {
