@@ -66,7 +66,7 @@ public class CombatJobTests
         Assert.False(indicator.gameObject.activeSelf);
 
         // A right click that cancels the placement over the merchant in range does not interact with her.
-        Mouse.current.position.SetValue(ClientInput.ScreenPoint(new Vector3(-2.5f, 0.6f, 1.5f)));
+        Mouse.current.position.SetValue(ClientInput.ScreenPoint(WorldJobTests.Merchant));
         ClientInput.Press(harness, Keyboard.current.digit2Key);
         Assert.Contains("Frozen Rain: LMB place", harness.Hud);
         ClientInput.Press(harness, Mouse.current.rightButton);

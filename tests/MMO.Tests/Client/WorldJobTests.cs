@@ -11,7 +11,7 @@ namespace MMO.Tests;
 [Collection("Engine")]
 public class WorldJobTests
 {
-    private static readonly Vector3 Merchant = new(-2.5f, 0.6f, 1.5f);
+    internal static readonly Vector3 Merchant = new(-2.5f, 0.6f, 1.5f);
 
     [Fact]
     public void RightClickOnServiceNpcsOpensTheirWindowsThatCloseByButtonOrEscape()
