@@ -11,6 +11,8 @@ namespace MMO.Client
         private static readonly int ColorId = Shader.PropertyToID("_Color");
         private static readonly int SurfaceId = Shader.PropertyToID("_Surface");
         private static readonly int ZWriteId = Shader.PropertyToID("_ZWrite");
+        private static readonly int SrcBlendId = Shader.PropertyToID("_SrcBlend");
+        private static readonly int DstBlendId = Shader.PropertyToID("_DstBlend");
 
         private Material _lineMaterial;
         private Material _fillMaterial;
@@ -146,6 +148,8 @@ namespace MMO.Client
             {
                 material.SetFloat(SurfaceId, 1f);
                 material.SetFloat(ZWriteId, 0f);
+                material.SetFloat(SrcBlendId, (float)BlendMode.SrcAlpha);
+                material.SetFloat(DstBlendId, (float)BlendMode.OneMinusSrcAlpha);
                 material.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
                 material.renderQueue = (int)RenderQueue.Transparent;
             }
