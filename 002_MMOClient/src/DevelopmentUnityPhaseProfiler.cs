@@ -26,6 +26,7 @@ namespace MMO.Client
             // Calling End first keeps at most one phase active when Begin is called twice without
             // an End.
             End();
+            MarkerFor(phase).Begin();
             _activePhase = phase;
             _hasActivePhase = true;
         }
@@ -38,6 +39,7 @@ namespace MMO.Client
                 return;
             }
 
+            MarkerFor(_activePhase).End();
             _hasActivePhase = false;
         }
 

@@ -9,6 +9,14 @@ namespace Unity.Profiling
         public ProfilerMarker(string name)
         {
         }
+
+        public void Begin()
+        {
+        }
+
+        public void End()
+        {
+        }
     }
 
     public struct ProfilerCategory
