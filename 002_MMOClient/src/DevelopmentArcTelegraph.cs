@@ -66,6 +66,10 @@ namespace MMO.Client
             Shader.PropertyToID("_Surface");
         private static readonly int ZWriteId =
             Shader.PropertyToID("_ZWrite");
+        private static readonly int SrcBlendId =
+            Shader.PropertyToID("_SrcBlend");
+        private static readonly int DstBlendId =
+            Shader.PropertyToID("_DstBlend");
         private static readonly int CullId = Shader.PropertyToID("_Cull");
         private static readonly int FillProgressId =
             Shader.PropertyToID("_FillProgress");
@@ -615,6 +619,8 @@ namespace MMO.Client
             {
                 material.SetFloat(SurfaceId, 1.0f);
                 material.SetFloat(ZWriteId, 0.0f);
+                material.SetFloat(SrcBlendId, (float)BlendMode.SrcAlpha);
+                material.SetFloat(DstBlendId, (float)BlendMode.OneMinusSrcAlpha);
                 material.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
                 material.renderQueue = 3000;
             }
