@@ -3,7 +3,7 @@ using MemoryPack;
 namespace MMO.Shared.Protocol
 {
     /// <summary>
-    /// (00.7) HP / 레벨 / 경험치 같은 "비-트랜스폼" 식별 상태.
+    /// HP / 레벨 / 경험치 같은 "비-트랜스폼" 식별 상태.
     ///
     /// 필드 순서는 와이어 형식 — MemoryPack 이 인덱스로 결합하므로 추가 시 맨 뒤에만 append.
     /// </summary>

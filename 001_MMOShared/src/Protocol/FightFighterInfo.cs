@@ -55,7 +55,7 @@ public partial class FightFighterInfo
 
     public int MaxHp { get; set; }
 
-    /// <summary>Statistiques de combat — valeurs finales : l'UI ne calcule rien (jalon 2).</summary>
+    /// <summary>Statistiques de combat — valeurs finales : l'UI ne calcule rien.</summary>
     public int ActionPoints { get; set; }
 
     /// <summary>
@@ -68,10 +68,10 @@ public partial class FightFighterInfo
     /// </summary>
     public int Initiative { get; set; }
 
-    /// <summary>Invocation d'un combattant — DESIGN.md §14.6, jalon 3.</summary>
+    /// <summary>Invocation d'un combattant — DESIGN.md §14.6.</summary>
     public bool IsSummon { get; set; }
 
-    /// <summary>Monstre-boss — DESIGN.md §12.10, jalon 3.</summary>
+    /// <summary>Monstre-boss — DESIGN.md §12.10.</summary>
     public bool IsBoss { get; set; }
 
     /// <summary>Taille en centièmes (100 = normal). Côté Player, on met à l'échelle la représentation

@@ -3,7 +3,7 @@ using MemoryPack;
 namespace MMO.Shared.Protocol;
 
 /// <summary>Une spécialité de combat d'un combattant-monstre — type compact pour le bulletin Ready
-/// (DESIGN.md §14.6, jalon 3).</summary>
+/// (DESIGN.md §14.6).</summary>
 [MemoryPackable]
 public partial class FightMechanicInfo
 {

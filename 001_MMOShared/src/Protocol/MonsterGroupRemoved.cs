@@ -3,7 +3,7 @@ using MemoryPack;
 namespace MMO.Shared.Protocol
 {
     /// <summary>
-    /// (06.1.4) 서버 → 클라: MonsterGroup 삭제 통지.
+    /// 서버 → 클라: MonsterGroup 삭제 통지.
     /// </summary>
     [MemoryPackable]
     public partial class MonsterGroupRemoved

@@ -3,7 +3,7 @@ using MemoryPack;
 namespace MMO.Shared.Protocol
 {
     /// <summary>
-    /// (09.3.4f) 상점 품목 정보.
+    /// 상점 품목 정보.
     /// </summary>
     [MemoryPackable]
     public partial class ShopItemInfo
@@ -22,7 +22,7 @@ namespace MMO.Shared.Protocol
     }
 
     /// <summary>
-    /// (09.3.4f) 클라 → 서버: NPC 서비스(상점) 열기 요청.
+    /// 클라 → 서버: NPC 서비스(상점) 열기 요청.
     /// </summary>
     [MemoryPackable]
     public partial class ServiceOpenRequest
@@ -31,7 +31,7 @@ namespace MMO.Shared.Protocol
     }
 
     /// <summary>
-    /// (09.3.4f) 클라 → 서버: 구매 요청.
+    /// 클라 → 서버: 구매 요청.
     /// </summary>
     [MemoryPackable]
     public partial class ShopBuyRequest
@@ -45,7 +45,7 @@ namespace MMO.Shared.Protocol
     }
 
     /// <summary>
-    /// (09.3.4f) 클라 → 서버: 판매 요청.
+    /// 클라 → 서버: 판매 요청.
     /// </summary>
     [MemoryPackable]
     public partial class ShopSellRequest
@@ -59,7 +59,7 @@ namespace MMO.Shared.Protocol
     }
 
     /// <summary>
-    /// (09.3.4.5) 클라 → 서버: 회복사(Healer) 트리거.
+    /// 클라 → 서버: 회복사(Healer) 트리거.
     /// </summary>
     [MemoryPackable]
     public partial class HealRequest
