@@ -168,7 +168,7 @@ public static class PlayerSemanticBatchCodec
         }
 
         var entityId = current.ConnectionId;
-        int idDelta;
+        int idDeltaWireSize;
         if (state.WrittenCount == 0)
         {
             // The first record's id is already in the header, so it must equal the id passed to
@@ -178,7 +178,7 @@ public static class PlayerSemanticBatchCodec
                 return false;
             }
 
-            idDelta = 0;
+            idDeltaWireSize = 0;
         }
         else
         {
@@ -189,9 +189,7 @@ public static class PlayerSemanticBatchCodec
                 return false;
             }
 
-            // idDelta here holds the varint byte count, not the delta itself, and is used for
-            // sizing.
-            idDelta = GetVarUInt64WireSize(entityId - state.PreviousEntityId);
+            idDeltaWireSize = GetVarUInt64WireSize(entityId - state.PreviousEntityId);
         }
 
         // The record is the conventional delta minus its 8 bytes; the 4-byte change mask is
@@ -199,12 +197,12 @@ public static class PlayerSemanticBatchCodec
         var recordSize = SnapshotDeltaCodec.GetPlayerDeltaWireSize(semanticChangeMask) - 8;
         // Capacity is checked before any bytes are written, so a false result here leaves state
         // unchanged.
-        if (destination.Length - state.Offset < idDelta + recordSize)
+        if (destination.Length - state.Offset < idDeltaWireSize + recordSize)
         {
             return false;
         }
 
-        if (idDelta != 0 && !TryWriteVarUInt64(destination, ref state.Offset, entityId - state.PreviousEntityId))
+        if (idDeltaWireSize != 0 && !TryWriteVarUInt64(destination, ref state.Offset, entityId - state.PreviousEntityId))
         {
             return false;
         }

@@ -412,54 +412,54 @@ namespace MMO.Shared.Protocol
         {
             while (left < right)
             {
-                int translatedLeft = left;
-                int translatedRight = right;
+                int scanLeft = left;
+                int scanRight = right;
                 ulong pivot = values[left + ((right - left) / 2)].ConnectionId;
-                while (translatedLeft <= translatedRight)
+                while (scanLeft <= scanRight)
                 {
                     // These inner scans stop at the pivot value itself, so they cannot run past
                     // the range bounds.
-                    while (values[translatedLeft].ConnectionId < pivot)
+                    while (values[scanLeft].ConnectionId < pivot)
                     {
-                        translatedLeft++;
+                        scanLeft++;
                     }
 
-                    while (values[translatedRight].ConnectionId > pivot)
+                    while (values[scanRight].ConnectionId > pivot)
                     {
-                        translatedRight--;
+                        scanRight--;
                     }
 
-                    if (translatedLeft <= translatedRight)
+                    if (scanLeft <= scanRight)
                     {
-                        PlayerSnapshot swap = values[translatedLeft];
-                        values[translatedLeft] = values[translatedRight];
-                        values[translatedRight] = swap;
-                        translatedLeft++;
-                        translatedRight--;
+                        PlayerSnapshot swap = values[scanLeft];
+                        values[scanLeft] = values[scanRight];
+                        values[scanRight] = swap;
+                        scanLeft++;
+                        scanRight--;
                     }
                 }
 
-                // Once partitioning ends, translatedRight is below translatedLeft. Entries
+                // Once partitioning ends, scanRight is below scanLeft. Entries
                 // strictly between the two already equal the pivot and need no further sorting.
-                int leftDistance = translatedRight - left;
-                int rightDistance = right - translatedLeft;
+                int leftDistance = scanRight - left;
+                int rightDistance = right - scanLeft;
                 if (leftDistance < rightDistance)
                 {
-                    if (left < translatedRight)
+                    if (left < scanRight)
                     {
-                        SortPlayers(values, left, translatedRight);
+                        SortPlayers(values, left, scanRight);
                     }
 
-                    left = translatedLeft;
+                    left = scanLeft;
                 }
                 else
                 {
-                    if (translatedLeft < right)
+                    if (scanLeft < right)
                     {
-                        SortPlayers(values, translatedLeft, right);
+                        SortPlayers(values, scanLeft, right);
                     }
 
-                    right = translatedRight;
+                    right = scanRight;
                 }
             }
         }
@@ -471,50 +471,50 @@ namespace MMO.Shared.Protocol
         {
             while (left < right)
             {
-                int translatedLeft = left;
-                int translatedRight = right;
+                int scanLeft = left;
+                int scanRight = right;
                 ulong pivot = values[left + ((right - left) / 2)].EntityId;
-                while (translatedLeft <= translatedRight)
+                while (scanLeft <= scanRight)
                 {
-                    while (values[translatedLeft].EntityId < pivot)
+                    while (values[scanLeft].EntityId < pivot)
                     {
-                        translatedLeft++;
+                        scanLeft++;
                     }
 
-                    while (values[translatedRight].EntityId > pivot)
+                    while (values[scanRight].EntityId > pivot)
                     {
-                        translatedRight--;
+                        scanRight--;
                     }
 
-                    if (translatedLeft <= translatedRight)
+                    if (scanLeft <= scanRight)
                     {
-                        NpcSnapshot swap = values[translatedLeft];
-                        values[translatedLeft] = values[translatedRight];
-                        values[translatedRight] = swap;
-                        translatedLeft++;
-                        translatedRight--;
+                        NpcSnapshot swap = values[scanLeft];
+                        values[scanLeft] = values[scanRight];
+                        values[scanRight] = swap;
+                        scanLeft++;
+                        scanRight--;
                     }
                 }
 
-                int leftDistance = translatedRight - left;
-                int rightDistance = right - translatedLeft;
+                int leftDistance = scanRight - left;
+                int rightDistance = right - scanLeft;
                 if (leftDistance < rightDistance)
                 {
-                    if (left < translatedRight)
+                    if (left < scanRight)
                     {
-                        SortNpcs(values, left, translatedRight);
+                        SortNpcs(values, left, scanRight);
                     }
 
-                    left = translatedLeft;
+                    left = scanLeft;
                 }
                 else
                 {
-                    if (translatedLeft < right)
+                    if (scanLeft < right)
                     {
-                        SortNpcs(values, translatedLeft, right);
+                        SortNpcs(values, scanLeft, right);
                     }
 
-                    right = translatedRight;
+                    right = scanRight;
                 }
             }
         }
@@ -526,50 +526,50 @@ namespace MMO.Shared.Protocol
         {
             while (left < right)
             {
-                int translatedLeft = left;
-                int translatedRight = right;
+                int scanLeft = left;
+                int scanRight = right;
                 uint pivot = values[left + ((right - left) / 2)].EffectId;
-                while (translatedLeft <= translatedRight)
+                while (scanLeft <= scanRight)
                 {
-                    while (values[translatedLeft].EffectId < pivot)
+                    while (values[scanLeft].EffectId < pivot)
                     {
-                        translatedLeft++;
+                        scanLeft++;
                     }
 
-                    while (values[translatedRight].EffectId > pivot)
+                    while (values[scanRight].EffectId > pivot)
                     {
-                        translatedRight--;
+                        scanRight--;
                     }
 
-                    if (translatedLeft <= translatedRight)
+                    if (scanLeft <= scanRight)
                     {
-                        AreaEffectSnapshot swap = values[translatedLeft];
-                        values[translatedLeft] = values[translatedRight];
-                        values[translatedRight] = swap;
-                        translatedLeft++;
-                        translatedRight--;
+                        AreaEffectSnapshot swap = values[scanLeft];
+                        values[scanLeft] = values[scanRight];
+                        values[scanRight] = swap;
+                        scanLeft++;
+                        scanRight--;
                     }
                 }
 
-                int leftDistance = translatedRight - left;
-                int rightDistance = right - translatedLeft;
+                int leftDistance = scanRight - left;
+                int rightDistance = right - scanLeft;
                 if (leftDistance < rightDistance)
                 {
-                    if (left < translatedRight)
+                    if (left < scanRight)
                     {
-                        SortAreaEffects(values, left, translatedRight);
+                        SortAreaEffects(values, left, scanRight);
                     }
 
-                    left = translatedLeft;
+                    left = scanLeft;
                 }
                 else
                 {
-                    if (translatedLeft < right)
+                    if (scanLeft < right)
                     {
-                        SortAreaEffects(values, translatedLeft, right);
+                        SortAreaEffects(values, scanLeft, right);
                     }
 
-                    right = translatedRight;
+                    right = scanRight;
                 }
             }
         }

@@ -37,23 +37,23 @@ public static class CombatMath
             return 0;
         }
 
-        long more = rawDamage;
+        long damage = rawDamage;
         // The long arithmetic keeps the product from overflowing; a combined bonus of -100 or
         // lower brings the damage to 0, not below.
-        more = Math.Min(int.MaxValue, more * Math.Max(0, Hundred + characteristic + damageBonusPercent) / Hundred);
+        damage = Math.Min(int.MaxValue, damage * Math.Max(0, Hundred + characteristic + damageBonusPercent) / Hundred);
         if (critical)
         {
             // A multiplier below 100 % is raised to 100 %, so a critical never lowers the damage.
-            more = Math.Min(int.MaxValue, more * Math.Max(Hundred, criticalMultiplierPercent) / Hundred);
+            damage = Math.Min(int.MaxValue, damage * Math.Max(Hundred, criticalMultiplierPercent) / Hundred);
         }
 
         // The minimum is -100, so negative resistance at most doubles the damage: 100 - (-100) =
         // 200 %.
         int appliedResistance = Math.Max(MinResistancePercent, Math.Min(resistancePercent, maxResistancePercent));
-        more = more * (Hundred - appliedResistance) / Hundred;
+        damage = damage * (Hundred - appliedResistance) / Hundred;
         // A negative flat resistance counts as 0, so it never adds damage.
-        more -= Math.Max(0, flatResistance);
-        return ClampToInt(more);
+        damage -= Math.Max(0, flatResistance);
+        return ClampToInt(damage);
     }
 
     /// <summary>

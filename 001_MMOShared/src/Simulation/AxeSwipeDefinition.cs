@@ -78,12 +78,12 @@ public static class AxeSwipeDefinition
 
         // Compares squared rise with squared horizontal distance times tan² to avoid a square
         // root. Example: 1000 mm away allows about 1280 mm of rise.
-        var risePositionDistance = (double)signedRise;
-        var allowedRisePositionDistance =
+        var rise = (double)signedRise;
+        var allowedRiseSquared =
             horizontalDistanceSquaredMillimetres
             * MaximumAscendingSlopeTangent
             * MaximumAscendingSlopeTangent;
-        return (risePositionDistance * risePositionDistance) <= allowedRisePositionDistance;
+        return (rise * rise) <= allowedRiseSquared;
     }
 
     /// <summary>

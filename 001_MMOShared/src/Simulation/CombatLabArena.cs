@@ -1667,17 +1667,17 @@ public static class CombatLabArena
                 radiusMillimetres,box)) return;
         int closestX=Math.Clamp(positionXMillimetres,box.MinimumXMillimetres,box.MaximumXMillimetres);
         int closestZ=Math.Clamp(positionZMillimetres,box.MinimumZMillimetres,box.MaximumZMillimetres);
-        long normalizedX=(long)positionXMillimetres-closestX;
-        long normalizedZ=(long)positionZMillimetres-closestZ;
+        long candidateNormalX=(long)positionXMillimetres-closestX;
+        long candidateNormalZ=(long)positionZMillimetres-closestZ;
         // When the centre lies inside the box footprint, the closest point equals the centre and
         // there is no normal. The negated move, taken below, then acts as a head-on normal.
-        if(normalizedX==0 && normalizedZ==0)
+        if(candidateNormalX==0 && candidateNormalZ==0)
         {
             // An embedded centre has no closest-point normal; use the negated attempted movement instead.
-            normalizedX=-movementXMillimetres;
-            normalizedZ=-movementZMillimetres;
+            candidateNormalX=-movementXMillimetres;
+            candidateNormalZ=-movementZMillimetres;
         }
-        ConsiderBlockingNormal(normalizedX,normalizedZ,movementXMillimetres,movementZMillimetres,
+        ConsiderBlockingNormal(candidateNormalX,candidateNormalZ,movementXMillimetres,movementZMillimetres,
             ref strongestOpposition,ref normalX,ref normalZ);
     }
 
@@ -1793,7 +1793,7 @@ public static class CombatLabArena
         double directionX = endX - startX;
         double directionZ = endZ - startZ;
         double a = directionX * directionX + directionZ * directionZ;
-        double radius = (double)cylinder.RadiusMillimetres * cylinder.RadiusMillimetres;
+        double radiusSquared = (double)cylinder.RadiusMillimetres * cylinder.RadiusMillimetres;
         double minimumIntersection;
         double maximumIntersection;
 
@@ -1801,14 +1801,14 @@ public static class CombatLabArena
         // whole length is then tested for height.
         if (a < 0.000001d)
         {
-            if (originX * originX + originZ * originZ > radius) return false;
+            if (originX * originX + originZ * originZ > radiusSquared) return false;
             minimumIntersection = 0d;
             maximumIntersection = 1d;
         }
         else
         {
             double b = 2d * (originX * directionX + originZ * directionZ);
-            double c = originX * originX + originZ * originZ - radius;
+            double c = originX * originX + originZ * originZ - radiusSquared;
             double discriminant = b * b - 4d * a * c;
             if (discriminant < 0d) return false;
             double root = Math.Sqrt(discriminant);
