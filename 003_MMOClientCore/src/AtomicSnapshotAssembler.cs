@@ -655,11 +655,11 @@ namespace MMO.ClientCore
 
         private static bool IsHeaderValid(in SnapshotChunkHeader header)
         {
-            bool isDelta = (header.FrameFlags & SnapshotFrameFlags.AcknowledgementRequested) != 0;
+            bool acknowledgementRequested = (header.FrameFlags & SnapshotFrameFlags.AcknowledgementRequested) != 0;
             // Header limits: frame id nonzero, baseline older than the frame, between 1 and 32
             // chunks (one bit each in the received mask), entity totals within the wire caps, no
             // reserved flags set, a split flag only when there is more than one chunk, and an
-            // acknowledgement slot below 8 for deltas and 0 otherwise.
+            // acknowledgement slot below 8 when an acknowledgement is requested and 0 otherwise.
             return header.FrameId != 0 &&
                    (header.BaselineFrameId == 0 ||
                     SequenceMath.IsNewer(header.FrameId, header.BaselineFrameId)) &&
@@ -677,7 +677,7 @@ namespace MMO.ClientCore
                    (header.FrameFlags & (SnapshotFrameFlags)0xFC) == 0 &&
                    ((header.FrameFlags & SnapshotFrameFlags.IndependentRemoteKinematics) == 0 ||
                     header.ChunkCount > 1) &&
-                   (isDelta
+                   (acknowledgementRequested
                        ? header.AcknowledgementSlot < 8
                        : header.AcknowledgementSlot == 0);
         }
@@ -962,7 +962,7 @@ namespace MMO.ClientCore
 
         private void CompactPlayers(ReadOnlySpan<ulong> entityIds)
         {
-            var source = 0;
+            var write = 0;
             var remove = 0;
             for (var read = 0; read < PlayerCount; read++)
             {
@@ -975,15 +975,15 @@ namespace MMO.ClientCore
                     continue;
                 }
 
-                _players[source++] = snapshot;
+                _players[write++] = snapshot;
             }
 
-            PlayerCount = source;
+            PlayerCount = write;
         }
 
         private void CompactNpcs(ReadOnlySpan<ulong> entityIds)
         {
-            var source = 0;
+            var write = 0;
             var remove = 0;
             for (var read = 0; read < NpcCount; read++)
             {
@@ -994,15 +994,15 @@ namespace MMO.ClientCore
                     continue;
                 }
 
-                _npcs[source++] = snapshot;
+                _npcs[write++] = snapshot;
             }
 
-            NpcCount = source;
+            NpcCount = write;
         }
 
         private void CompactAreaEffects(ReadOnlySpan<ulong> entityIds)
         {
-            var source = 0;
+            var write = 0;
             var remove = 0;
             for (var read = 0; read < AreaEffectCount; read++)
             {
@@ -1013,10 +1013,10 @@ namespace MMO.ClientCore
                     continue;
                 }
 
-                _areaEffects[source++] = snapshot;
+                _areaEffects[write++] = snapshot;
             }
 
-            AreaEffectCount = source;
+            AreaEffectCount = write;
         }
 
         private static bool AreStrictlyIncreasing(ReadOnlySpan<ulong> entityIds)
