@@ -14,7 +14,7 @@ namespace MMO.Client
     {
         /// <summary>
         /// Vertex grid is 25 angular columns by 13 radial rows, so VertexCount is 25 * 13 = 325;
-        /// this constant is the row stride used by VertexIndex.
+        /// the columns are one more than this constant.
         /// </summary>
         private const int AngularSegmentCount = 24;
         private const int RadialSegmentCount = 12;
@@ -189,24 +189,24 @@ namespace MMO.Client
             bool releaseParent = transform.parent != null;
             // A squared distance of 0.000_000_01 is a 0.1 mm tolerance. Changes smaller than that
             // or 0.001 degrees leave the transform alone and trigger no new raycasts.
-            bool pose = releaseParent ||
+            bool rewritePose = releaseParent ||
                 (transform.position - desiredPosition).sqrMagnitude >
                     0.000_000_01f ||
                 Quaternion.Angle(transform.rotation, desiredRotation) >
                     0.001f;
-            bool scale = transform.localScale != Vector3.one;
+            bool resetScale = transform.localScale != Vector3.one;
 
             _followTarget = null;
             _isAbilityAnchored = isAbilityAnchored;
             if (releaseParent)
                 transform.SetParent(null, true);
-            if (pose)
+            if (rewritePose)
                 transform.SetPositionAndRotation(desiredPosition, desiredRotation);
-            if (scale)
+            if (resetScale)
                 transform.localScale = Vector3.one;
 
             // Uses |= so a refresh already pending from another change is never cleared here.
-            _projectionChanged |= pose || scale;
+            _projectionChanged |= rewritePose || resetScale;
         }
 
         public void SetAuthorityCollisionContext(

@@ -28,15 +28,15 @@ namespace MMO.Client
         /// </summary>
         public static bool PrepareOne()
         {
-            DevelopmentFloatingCombatText text = EnsureInstance();
-            if (text._createdEntries < MaximumVisibleEntries)
+            DevelopmentFloatingCombatText instance = EnsureInstance();
+            if (instance._createdEntries < MaximumVisibleEntries)
             {
-                int index = text._createdEntries;
-                text._entries[index] = text.CreateEntry(index);
-                text._createdEntries++;
+                int index = instance._createdEntries;
+                instance._entries[index] = instance.CreateEntry(index);
+                instance._createdEntries++;
             }
 
-            return text._createdEntries >= MaximumVisibleEntries;
+            return instance._createdEntries >= MaximumVisibleEntries;
         }
 
         public static void Spawn(Vector3 unitGroundPosition, int amount, bool isIncoming)

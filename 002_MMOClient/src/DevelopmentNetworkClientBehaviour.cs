@@ -633,24 +633,24 @@ namespace MMO.Client
         {
             // Accumulated input may represent a fractional tick. Only presentation is advanced; no
             // authoritative movement, collision, or ability result is invented in the intermediate place.
-            double renderTransition = _tickAccumulator / FixedTickSeconds;
-            double served = _remotePlaybackClock.Advance(
-                _client.EstimatedServerTickPrecise + renderTransition,
+            double fractionalTick = _tickAccumulator / FixedTickSeconds;
+            double remotePlaybackTick = _remotePlaybackClock.Advance(
+                _client.EstimatedServerTickPrecise + fractionalTick,
                 Time.unscaledDeltaTime);
-            double localInteraction = _client.EstimatedServerTickPrecise + renderTransition;
+            double estimatedServerTick = _client.EstimatedServerTickPrecise + fractionalTick;
             // The arena and local views follow the predicted local tick when one exists, so that
             // doors and telegraphs line up with the locally predicted player. Remote players and
             // NPCs use the smoothed playback clock instead.
             double arenaTick = LocalInteractionPresentationClock.Select(
-                _client.HasPredictedLocalMovement, _client.PredictedLocalSimulationTick, localInteraction);
+                _client.HasPredictedLocalMovement, _client.PredictedLocalSimulationTick, estimatedServerTick);
             _arenaView?.SetSimulationTick(arenaTick);
             ushort openDoorMask = _client.ArenaOpenDoorMask;
             Quaternion cameraRotation = _cameraController == null ? Quaternion.identity : _cameraController.transform.rotation;
             foreach (DevelopmentPlayerView view in _playerViews.Values)
             {
                 if (view.IsLocal) view.SetRenderServerTick(arenaTick);
-                else view.SetRenderServerTick(served, arenaTick);
-                view.SetAbilityPresentationTick(localInteraction);
+                else view.SetRenderServerTick(remotePlaybackTick, arenaTick);
+                view.SetAbilityPresentationTick(estimatedServerTick);
                 view.SetTelegraphAuthorityContext(
                     arenaTick <= 0 ? 0 : (ulong)System.Math.Floor(arenaTick),
                     openDoorMask);
@@ -663,7 +663,7 @@ namespace MMO.Client
             }
             foreach (DevelopmentNpcView view in _npcViews.Values)
             {
-                view.SetRenderServerTick(served);
+                view.SetRenderServerTick(remotePlaybackTick);
                 view.RenderFrame(in cameraRotation);
                 if (view.HasMotionBearingState)
                 {
@@ -675,7 +675,7 @@ namespace MMO.Client
             {
                 // Ground-area effects are world locked. They must not be multiplied into camera space,
                 // which would turn a fixed ice patch into a screen overlay on a third-person camera.
-                view.SetPresentationTick(served);
+                view.SetPresentationTick(remotePlaybackTick);
             }
             if (_localPlayerView != null && _client.HasPredictedLocalMovement)
             {
