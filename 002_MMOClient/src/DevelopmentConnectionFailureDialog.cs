@@ -97,7 +97,7 @@ namespace MMO.Client
             float progress = admission.QueueDepth == 0U
                 ? 0f
                 : 1f - (admission.QueuePosition - 1f) /
-                       (float)admission.QueueDepth;
+                       admission.QueueDepth;
             // Clamp01 keeps the bar inside its track when the position is 0 (raw 1.25 for depth 4)
             // or exceeds the depth (raw value below zero).
             _queueProgress.style.width = Length.Percent(

@@ -1588,14 +1588,13 @@ namespace MMO.Client
                 }
                 else
                 {
-                    string reason = result.Outcome switch
+                    _interactionStatusMessage = result.Outcome switch
                     {
                         InteractionOutcome.OutOfRange => "Die Figur ist zu weit entfernt.",
                         InteractionOutcome.Obstructed => "Die Sichtlinie zur Figur ist blockiert.",
                         InteractionOutcome.NotInteractable => "Diese Figur bietet diese Interaktion nicht an.",
                         _ => "Die Figur ist nicht mehr verfügbar."
                     };
-                    _interactionStatusMessage = reason;
                     _interactionStatusUntil = Time.unscaledTime + 3f;
                 }
             }

@@ -50,7 +50,7 @@ public sealed class MessageDispatcher<TContext>
         {
             throw new ArgumentNullException(nameof(handler));
         }
-        if ((ushort)opcode == (ushort)Opcode.Invalid)
+        if (opcode == Opcode.Invalid)
         {
             throw new ArgumentException("Opcode.Invalid ne peut pas être enregistré.", nameof(opcode));
         }

@@ -34,7 +34,7 @@ public static class AbilityPresentationWire
     }
 
     public static bool IsCanonical(AbilityPhase phase, AbilitySpatialMode spatialMode) =>
-        (byte)phase <= (byte)AbilityPhase.Recovery
+        phase <= AbilityPhase.Recovery
         && (spatialMode == AbilitySpatialMode.Carried
             || spatialMode == AbilitySpatialMode.AnchoredAtAuthoritativeOrigin);
 
@@ -44,11 +44,11 @@ public static class AbilityPresentationWire
     /// </summary>
     public static bool TryUnpack(byte value, out AbilityPhase phase, out AbilitySpatialMode spatialMode)
     {
-        phase = (AbilityPhase)(byte)(value & PhaseMask);
+        phase = (AbilityPhase)(value & PhaseMask);
         spatialMode = (value & AnchoredMask) != 0
             ? AbilitySpatialMode.AnchoredAtAuthoritativeOrigin
             : AbilitySpatialMode.Carried;
-        return (value & ReservedMask) == 0 && (byte)phase <= (byte)AbilityPhase.Recovery;
+        return (value & ReservedMask) == 0 && phase <= AbilityPhase.Recovery;
     }
 }
 

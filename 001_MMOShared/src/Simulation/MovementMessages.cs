@@ -62,7 +62,7 @@ namespace MMO.Shared.Simulation
         /// <summary>
         /// 60 ticks per second times 3 gives 180 ticks.
         /// </summary>
-        public const ushort DashCooldownTicks = (ushort)SimulationRate.TicksPerSecond * 3;
+        public const ushort DashCooldownTicks = SimulationRate.TicksPerSecond * 3;
         public const int PlayerRadiusMillimetres = 450;
         public const int PlayerHeightMillimetres = 2000;
         public const int MaximumStepHeightMillimetres = 350;
@@ -73,7 +73,7 @@ namespace MMO.Shared.Simulation
         /// 60 divided by 5 gives 12 ticks, which is 0.2 seconds. The constant follows any change to
         /// TicksPerSecond.
         /// </summary>
-        public const ushort PortalTraversalCooldownTicks = (ushort)SimulationRate.TicksPerSecond / 5;
+        public const ushort PortalTraversalCooldownTicks = SimulationRate.TicksPerSecond / 5;
         public const int MaximumFacingChangePerTick = 3277;
     }
 }
