@@ -369,8 +369,8 @@ namespace MMO.Client
                 // Dividing the outer edge point by 7200 mm turns it into a per-metre direction, so
                 // multiplying by a distance in metres gives the point on the same bearing,
                 // reaching the outer edge at 7.2 m.
-                float rayDirectionX = (float)(localX / 7200.0);
-                float rayDirectionZ = (float)(localZ / 7200.0);
+                float rayDirectionX = (float)(localX / AxeSwipeDefinition.ReachMillimetres);
+                float rayDirectionZ = (float)(localZ / AxeSwipeDefinition.ReachMillimetres);
 
                 // Each radius step may rise at most 52 degrees above the
                 // previous surface.
@@ -452,7 +452,7 @@ namespace MMO.Client
                 Vector3.down,
                 _projectionHits,
                 rayDistance,
-                ~0,
+                Physics.AllLayers,
                 QueryTriggerInteraction.Ignore);
             bool found = false;
             float bestSurfaceY = float.NegativeInfinity;
@@ -622,7 +622,7 @@ namespace MMO.Client
                 material.SetFloat(SrcBlendId, (float)BlendMode.SrcAlpha);
                 material.SetFloat(DstBlendId, (float)BlendMode.OneMinusSrcAlpha);
                 material.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
-                material.renderQueue = 3000;
+                material.renderQueue = (int)RenderQueue.Transparent;
             }
             // A cull value of 0 draws both faces, so the ground wedge stays visible whichever way
             // its triangles face the camera.

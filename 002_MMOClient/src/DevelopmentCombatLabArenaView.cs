@@ -16,8 +16,8 @@ public sealed class DevelopmentCombatLabArenaView : MonoBehaviour
     private const string RootName = "Authoritative_CollisionGauntlet";
 
     private readonly List<Material> _ownedMaterials = new();
-    private readonly Transform[] _cellRoots = new Transform[10];
-    private readonly Transform[] _elevatorTransforms = new Transform[6];
+    private readonly Transform[] _cellRoots = new Transform[BenchmarkWorldManifest.CellCount];
+    private readonly Transform[] _elevatorTransforms = new Transform[CombatLabArena.ElevatorCount];
     private readonly List<Mesh> _ownedMeshes = new();
     private Material _wallMaterial;
     private Material _platformMaterial;
@@ -165,7 +165,7 @@ public sealed class DevelopmentCombatLabArenaView : MonoBehaviour
 
     private void BuildStationMarkers()
     {
-        for (var index = 0; index < 10; index++)
+        for (var index = 0; index < BenchmarkWorldManifest.StationCount; index++)
         {
             var station = BenchmarkWorldManifest.GetStation(index);
             var root = new GameObject($"Station_{(ushort)station.Id:000}_{station.Code}");
@@ -181,9 +181,7 @@ public sealed class DevelopmentCombatLabArenaView : MonoBehaviour
 
     private void BuildStaticBoxes()
     {
-        // The loop counts here and below must match the entry counts in CombatLabArena and
-        // BenchmarkWorldManifest.
-        for (var index = 0; index < 79; index++)
+        for (var index = 0; index < CombatLabArena.StaticBoxCount; index++)
         {
             var box = CombatLabArena.GetStaticBox(index);
             var material = MaterialFor(box.Purpose);
@@ -200,7 +198,7 @@ public sealed class DevelopmentCombatLabArenaView : MonoBehaviour
 
     private void BuildCylinders()
     {
-        for (var index = 0; index < 28; index++)
+        for (var index = 0; index < CombatLabArena.CylinderCount; index++)
         {
             var cylinder = CombatLabArena.GetCylinder(index);
             var primitive = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
@@ -221,7 +219,7 @@ public sealed class DevelopmentCombatLabArenaView : MonoBehaviour
 
     private void BuildElevators()
     {
-        for (var index = 0; index < 6; index++)
+        for (var index = 0; index < CombatLabArena.ElevatorCount; index++)
         {
             var elevator = CombatLabArena.GetElevator(index);
             var platform = GameObject.CreatePrimitive(PrimitiveType.Cube);
@@ -238,7 +236,7 @@ public sealed class DevelopmentCombatLabArenaView : MonoBehaviour
 
     private void BuildRamps()
     {
-        for (var index = 0; index < 6; index++)
+        for (var index = 0; index < CombatLabArena.RampCount; index++)
         {
             var ramp = CombatLabArena.GetRamp(index);
             var root = new GameObject($"Solid_Ramp_{index:00}_Uphill");
@@ -278,7 +276,7 @@ public sealed class DevelopmentCombatLabArenaView : MonoBehaviour
 
     private void BuildLadders()
     {
-        for (var index = 0; index < 5; index++)
+        for (var index = 0; index < CombatLabArena.LadderCount; index++)
         {
             var ladder = CombatLabArena.GetLadder(index);
             var root = new GameObject($"Mechanism_Ladder_{index:00}");
@@ -303,7 +301,7 @@ public sealed class DevelopmentCombatLabArenaView : MonoBehaviour
 
     private void BuildPortals()
     {
-        for (var index = 0; index < 6; index++)
+        for (var index = 0; index < CombatLabArena.PortalCount; index++)
         {
             var portal = CombatLabArena.GetPortal(index);
             var root = new GameObject($"Traversal_Portal_{index:00}");
@@ -322,7 +320,7 @@ public sealed class DevelopmentCombatLabArenaView : MonoBehaviour
 
     private void BuildTeleporters()
     {
-        for (var index = 0; index < 4; index++)
+        for (var index = 0; index < CombatLabArena.TeleporterCount; index++)
         {
             var teleporter = CombatLabArena.GetTeleporter(index);
             var pad = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
@@ -347,7 +345,7 @@ public sealed class DevelopmentCombatLabArenaView : MonoBehaviour
         var root = new GameObject($"BenchmarkWorld_combat-lab_r13_{contentHash:x16}");
         root.transform.SetParent(transform, false);
         _worldRoot = root.transform;
-        for (var index = 0; index < 10; index++)
+        for (var index = 0; index < BenchmarkWorldManifest.CellCount; index++)
         {
             var cell = BenchmarkWorldManifest.GetCell(index);
             // Slashes are replaced because GameObject.Find treats '/' as a path separator.
@@ -363,7 +361,7 @@ public sealed class DevelopmentCombatLabArenaView : MonoBehaviour
 
     private Transform CellParentFor(BenchmarkWorldCellId cellId)
     {
-        for (var index = 0; index < 10; index++)
+        for (var index = 0; index < BenchmarkWorldManifest.CellCount; index++)
         {
             if (BenchmarkWorldManifest.GetCell(index).Id == cellId)
                 return _cellRoots[index];

@@ -45,7 +45,7 @@ namespace MMO.Client
             _circleMaterial != null && _circleMaterial.shader != null && _circleMaterial.shader.isSupported
             && _circleRenderer != null && _circleRenderer.enabled
             && _particleMaterial != null && _particleMaterial.shader != null && _particleMaterial.shader.isSupported
-            && _particleMaterial.renderQueue >= 3000
+            && _particleMaterial.renderQueue >= (int)RenderQueue.Transparent
             && _particles != null && _particles.isPlaying && _particles.particleCount > 0
             && _particleRenderer != null && _particleRenderer.enabled;
         public string ParticleShaderName =>
@@ -220,7 +220,7 @@ namespace MMO.Client
             // set.
             if (material.shader.name == "MMO/Frozen Rain Particle")
             {
-                material.renderQueue = 3000;
+                material.renderQueue = (int)RenderQueue.Transparent;
                 return;
             }
 
@@ -240,7 +240,7 @@ namespace MMO.Client
             material.DisableKeyword("_ALPHAMODULATE_ON");
             material.SetShaderPassEnabled("ShadowCaster", false);
             material.SetShaderPassEnabled("DepthOnly", false);
-            material.renderQueue = 3000;
+            material.renderQueue = (int)RenderQueue.Transparent;
         }
 
         private static void SetFloatIfPresent(Material material, int propertyId, float value)
@@ -260,7 +260,7 @@ namespace MMO.Client
                     Vector3.down,
                     out RaycastHit hit,
                     rayDistance,
-                    ~0,
+                    Physics.AllLayers,
                     QueryTriggerInteraction.Ignore)
                 && hit.normal.y > 0.35f)
             {

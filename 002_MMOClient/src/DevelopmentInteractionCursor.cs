@@ -55,7 +55,7 @@ namespace MMO.Client
 
         private static Texture2D CreateCursor(Color color)
         {
-            const int side = 32;
+            const int side = InteractionCursorRgba32.Size;
             var texture = new Texture2D(side, side, TextureFormat.RGBA32, false)
             {
                 name = "Development NPC Interaction Cursor",
@@ -65,7 +65,7 @@ namespace MMO.Client
             };
             // 32 × 32 pixels × 4 bytes (RGBA32) = 4096 bytes, matching the texture format for
             // SetPixelData.
-            var pixels = new byte[side * side * 4];
+            var pixels = new byte[InteractionCursorRgba32.ByteCount];
             Color32 color32 = color;
             InteractionCursorRgba32.Fill(pixels, color32.r, color32.g, color32.b, color32.a);
             texture.SetPixelData(pixels, 0);

@@ -18,7 +18,7 @@ namespace MMO.Client
     {
         private const int MaximumCatchUpTicksPerFrame = 4;
         private const int TargetClientFrameRate = 60;
-        private const double FixedTickSeconds = 1d / 60d;
+        private const double FixedTickSeconds = MMO.Shared.Time.SimulationRate.SecondsPerTick;
         private const float KeyboardTurnDegreesPerSecond = 135f;
         private const int MaximumTargetingRayHits = 24;
         private const float MaximumFocusRetentionDistance = 60f;
@@ -43,16 +43,16 @@ namespace MMO.Client
         [SerializeField] private DevelopmentConnectionFailureDialog _connectionFailureDialog;
         [SerializeField] private DevelopmentMmoCameraController _cameraController;
 
-        private readonly Dictionary<ulong, DevelopmentPlayerView> _playerViews = new Dictionary<ulong, DevelopmentPlayerView>(256);
-        private readonly List<ulong> _stalePlayerIds = new List<ulong>(256);
-        private readonly Queue<DevelopmentPlayerView> _pendingPlayerCombatVisuals = new Queue<DevelopmentPlayerView>(256);
-        private readonly Dictionary<ulong, DevelopmentNpcView> _npcViews = new Dictionary<ulong, DevelopmentNpcView>(64);
-        private readonly List<ulong> _staleNpcIds = new List<ulong>(64);
-        private readonly List<RankedTabTarget> _tabTargetCandidates = new List<RankedTabTarget>(320);
+        private readonly Dictionary<ulong, DevelopmentPlayerView> _playerViews = new Dictionary<ulong, DevelopmentPlayerView>(ProtocolConstants.MaxReplicatedPlayers);
+        private readonly List<ulong> _stalePlayerIds = new List<ulong>(ProtocolConstants.MaxReplicatedPlayers);
+        private readonly Queue<DevelopmentPlayerView> _pendingPlayerCombatVisuals = new Queue<DevelopmentPlayerView>(ProtocolConstants.MaxReplicatedPlayers);
+        private readonly Dictionary<ulong, DevelopmentNpcView> _npcViews = new Dictionary<ulong, DevelopmentNpcView>(ProtocolConstants.MaxReplicatedNpcs);
+        private readonly List<ulong> _staleNpcIds = new List<ulong>(ProtocolConstants.MaxReplicatedNpcs);
+        private readonly List<RankedTabTarget> _tabTargetCandidates = new List<RankedTabTarget>(ProtocolConstants.MaxReplicatedPlayers + ProtocolConstants.MaxReplicatedNpcs);
         private readonly Dictionary<uint, DevelopmentFrozenRainView> _areaEffectViews =
-            new Dictionary<uint, DevelopmentFrozenRainView>(32);
-        private readonly Stack<DevelopmentFrozenRainView> _areaEffectViewPool = new Stack<DevelopmentFrozenRainView>(32);
-        private readonly List<uint> _staleAreaEffectIds = new List<uint>(32);
+            new Dictionary<uint, DevelopmentFrozenRainView>(ProtocolConstants.MaxReplicatedAreaEffects);
+        private readonly Stack<DevelopmentFrozenRainView> _areaEffectViewPool = new Stack<DevelopmentFrozenRainView>(ProtocolConstants.MaxReplicatedAreaEffects);
+        private readonly List<uint> _staleAreaEffectIds = new List<uint>(ProtocolConstants.MaxReplicatedAreaEffects);
         private readonly RaycastHit[] _targetingRayHits = new RaycastHit[MaximumTargetingRayHits];
         private readonly RemotePlaybackClock _remotePlaybackClock = new RemotePlaybackClock();
         private readonly RemotePresentationTelemetry _remotePresentationTelemetry = new RemotePresentationTelemetry();
@@ -112,7 +112,7 @@ namespace MMO.Client
         public bool IsArenaReady => _arenaView != null && _arenaView.IsBuilt;
         public bool AreStressPresentationResourcesReady =>
             _pendingPlayerCombatVisuals.Count == 0 &&
-            _createdAreaEffectViewCount >= 32 &&
+            _createdAreaEffectViewCount >= ProtocolConstants.MaxReplicatedAreaEffects &&
             DevelopmentFloatingCombatText.IsFullyPrepared;
         public bool HasRenderableFrozenRain
         {
@@ -260,7 +260,7 @@ namespace MMO.Client
         private void UpdateNetworkClient()
         {
             _clientProfiler.BeginPhase(ClientProfilerPhase.NetworkReceive);
-            _client.Poll(256);
+            _client.Poll(DevelopmentProtocolClient.MaximumDatagramsPerPoll);
             _clientProfiler.BeginPhase(ClientProfilerPhase.SimulationAndSend);
             UpdateDesiredFacing();
             _tickAccumulator += Time.unscaledDeltaTime;
@@ -830,7 +830,7 @@ namespace MMO.Client
             // Warms the pool by one view per frame until 32 views have been created, counting
             // views created on demand as well. AreStressPresentationResourcesReady waits for this
             // count to reach 32.
-            if (_createdAreaEffectViewCount >= 32) return;
+            if (_createdAreaEffectViewCount >= ProtocolConstants.MaxReplicatedAreaEffects) return;
             DevelopmentFrozenRainView view = CreateAreaEffectView();
             view.PrepareForPool(5f);
             _areaEffectViewPool.Push(view);
@@ -1424,7 +1424,7 @@ namespace MMO.Client
                     candidate.CombatId.Value,
                     out TabTargetRank rank) || !HasLineOfSight(candidate)) return;
             // Front candidates form an exact primary tier; if none exist, all side/rear candidates compete.
-            if (rank.Tier == 0)
+            if (rank.Tier == TabTargetRanking.FrontTier)
             {
                 // The first front-tier candidate removes any side or rear candidates collected so
                 // far; after that, side and rear candidates are rejected.
@@ -1702,7 +1702,7 @@ namespace MMO.Client
         private static short ToNetworkAxis(float value)
         {
             // Maps -1..1 to -32767..32767 symmetrically; -32768 is never produced.
-            return (short)Mathf.Clamp(Mathf.RoundToInt(value * 32767f), -32767, 32767);
+            return (short)Mathf.Clamp(Mathf.RoundToInt(value * MovementIntent.MaximumAxis), -MovementIntent.MaximumAxis, MovementIntent.MaximumAxis);
         }
 
 

@@ -139,7 +139,7 @@ public sealed class DevelopmentPlayerView : MonoBehaviour
         }
         // A speed multiplier below 1000 permille, i.e. under normal speed, tints the body as
         // slowed.
-        _isSlowed = snapshot.MoveSpeedMultiplierPermille < 1000;
+        _isSlowed = snapshot.MoveSpeedMultiplierPermille < RoughDeltaWorldSimulationRuntime.DefaultMoveSpeedMultiplierPermille;
         HasMotionBearingState = snapshot.VelocityXMillimetresPerTick != 0 ||
                                 snapshot.VelocityYMillimetresPerTick != 0 ||
                                 snapshot.VelocityZMillimetresPerTick != 0;
@@ -406,9 +406,9 @@ public sealed class DevelopmentPlayerView : MonoBehaviour
         // progress 0.5; tick 1063 is rising with opacity 0.5. A presentation tick of zero or below
         // falls back to the last snapshot tick.
         double elapsed = (_abilityPresentationTick > 0.0d ? _abilityPresentationTick : _serverTick) - _abilityStartTick;
-        bool active = _activeAbilityId == AbilityId.AxeSwipe && _abilityActivationId != 0 && elapsed >= 0.0d && elapsed < 60.0d;
-        double riseElapsed = elapsed - 60.0d;
-        bool rising = _activeAbilityId == AbilityId.AxeSwipe && _abilityActivationId != 0 && riseElapsed >= 0.0d && riseElapsed < 6.0d;
+        bool active = _activeAbilityId == AbilityId.AxeSwipe && _abilityActivationId != 0 && elapsed >= 0.0d && elapsed < AxeSwipeDefinition.TelegraphTicks;
+        double riseElapsed = elapsed - AxeSwipeDefinition.TelegraphTicks;
+        bool rising = _activeAbilityId == AbilityId.AxeSwipe && _abilityActivationId != 0 && riseElapsed >= 0.0d && riseElapsed < AxeSwipeDefinition.ImpactPresentationTicks;
         bool reserveTelegraph = active || rising;
         // The telegraph object is built lazily on the first frame that needs it; once it exists it
         // keeps being updated so SetState can hide it after the fade.
@@ -418,8 +418,8 @@ public sealed class DevelopmentPlayerView : MonoBehaviour
         }
 
         EnsureTelegraph();
-        float progress = active ? Mathf.Clamp01((float)(elapsed / 60.0d)) : rising ? 1.0f : 0.0f;
-        float opacity = rising ? 1.0f - Mathf.Clamp01((float)(riseElapsed / 6.0d)) : 0f;
+        float progress = active ? Mathf.Clamp01((float)(elapsed / AxeSwipeDefinition.TelegraphTicks)) : rising ? 1.0f : 0.0f;
+        float opacity = rising ? 1.0f - Mathf.Clamp01((float)(riseElapsed / AxeSwipeDefinition.ImpactPresentationTicks)) : 0f;
         if (reserveTelegraph)
         {
             // World anchoring wins when the tracker has observed this activation as anchored;
@@ -480,10 +480,10 @@ public sealed class DevelopmentPlayerView : MonoBehaviour
         // The axe swing starts when the warning finishes growing (60 ticks after start) and sweeps
         // from -95 to 95 degrees over 24 ticks, e.g. 12 ticks into the swing gives 0. Outside that
         // window it rests at -55 degrees.
-        double swipeElapsed = (_abilityPresentationTick > 0.0d ? _abilityPresentationTick : _serverTick) - _abilityStartTick - 60.0d;
-        if (_abilityActivationId != 0 && _activeAbilityId == AbilityId.AxeSwipe && swipeElapsed >= 0.0d && swipeElapsed < 24.0d)
+        double swipeElapsed = (_abilityPresentationTick > 0.0d ? _abilityPresentationTick : _serverTick) - _abilityStartTick - AxeSwipeDefinition.TelegraphTicks;
+        if (_abilityActivationId != 0 && _activeAbilityId == AbilityId.AxeSwipe && swipeElapsed >= 0.0d && swipeElapsed < AxeSwipeDefinition.RecoveryTicks)
         {
-            float t = Mathf.Clamp01((float)(swipeElapsed / 24.0d));
+            float t = Mathf.Clamp01((float)(swipeElapsed / AxeSwipeDefinition.RecoveryTicks));
             targetAngle = Mathf.Lerp(-95.0f, 95.0f, t);
         }
 
