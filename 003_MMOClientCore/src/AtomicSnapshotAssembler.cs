@@ -663,11 +663,11 @@ namespace MMO.ClientCore
             return header.FrameId != 0 &&
                    (header.BaselineFrameId == 0 ||
                     SequenceMath.IsNewer(header.FrameId, header.BaselineFrameId)) &&
-                   header.ChunkCount >= 1 && header.ChunkCount <= 32 &&
+                   header.ChunkCount >= 1 && header.ChunkCount <= ProtocolConstants.MaxSnapshotChunksPerFrame &&
                    header.ChunkIndex < header.ChunkCount &&
-                   header.PlayerCount <= 256 &&
-                   header.NpcCount <= 64 &&
-                   header.AreaEffectCount <= 32 &&
+                   header.PlayerCount <= ProtocolConstants.MaxReplicatedPlayers &&
+                   header.NpcCount <= ProtocolConstants.MaxReplicatedNpcs &&
+                   header.AreaEffectCount <= ProtocolConstants.MaxReplicatedAreaEffects &&
                    header.ReplicationBytesUsed <= header.ReplicationBudgetBytes &&
                    header.BudgetDeferredEntityCount <= header.DeferredEntityCount &&
                    header.HighFrequencyEntityCount +
@@ -678,7 +678,7 @@ namespace MMO.ClientCore
                    ((header.FrameFlags & SnapshotFrameFlags.IndependentRemoteKinematics) == 0 ||
                     header.ChunkCount > 1) &&
                    (acknowledgementRequested
-                       ? header.AcknowledgementSlot < 8
+                       ? header.AcknowledgementSlot < ProtocolConstants.SnapshotAcknowledgementHistoryCapacity
                        : header.AcknowledgementSlot == 0);
         }
 

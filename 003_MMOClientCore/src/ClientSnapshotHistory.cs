@@ -12,7 +12,7 @@ namespace MMO.ClientCore;
 internal sealed class ClientSnapshotHistory
 {
     private readonly SnapshotStateFrame?[] _frames =
-        new SnapshotStateFrame?[8];
+        new SnapshotStateFrame?[ProtocolConstants.SnapshotAcknowledgementHistoryCapacity];
     private SnapshotStateFrame? _pinnedBaseline;
 
     internal int AllocatedFrameCount { get; private set; }

@@ -20,8 +20,8 @@ namespace MMO.ClientCore
         /// <summary>The maximum datagrams consumed during one presentation frame.</summary>
         public const int MaximumDatagramsPerPoll = 256;
 
-        private readonly byte[] _receiveBuffer = new byte[1200];
-        private readonly byte[] _sendBuffer = new byte[1200];
+        private readonly byte[] _receiveBuffer = new byte[ProtocolConstants.MaxDatagramSize];
+        private readonly byte[] _sendBuffer = new byte[ProtocolConstants.MaxDatagramSize];
         private readonly Socket _socket;
         private readonly DevelopmentConnectedDatagramSender _sender;
         private readonly DatagramWriter _datagramWriter;
@@ -32,18 +32,18 @@ namespace MMO.ClientCore
         private readonly InteractionRequest[] _interactionRequestHistory = new InteractionRequest[3];
         private PredictionReplayTimeline _predictionTimeline;
         private InputAcknowledgementWindow _inputAcknowledgementWindow;
-        private readonly PlayerSnapshot[] _latestPlayers = new PlayerSnapshot[256];
-        private readonly NpcSnapshot[] _latestNpcs = new NpcSnapshot[64];
+        private readonly PlayerSnapshot[] _latestPlayers = new PlayerSnapshot[ProtocolConstants.MaxReplicatedPlayers];
+        private readonly NpcSnapshot[] _latestNpcs = new NpcSnapshot[ProtocolConstants.MaxReplicatedNpcs];
         private readonly AreaEffectSnapshot[] _latestAreaEffects =
-            new AreaEffectSnapshot[32];
+            new AreaEffectSnapshot[ProtocolConstants.MaxReplicatedAreaEffects];
         private readonly RemoteKinematicSample[] _remoteKinematicScratch =
-            new RemoteKinematicSample[256];
+            new RemoteKinematicSample[ProtocolConstants.MaxReplicatedPlayers];
         private readonly RemoteKinematicSample[] _independentPlayerKinematicScratch =
-            new RemoteKinematicSample[256];
+            new RemoteKinematicSample[ProtocolConstants.MaxReplicatedPlayers];
         private readonly RemoteKinematicSample[] _independentNpcKinematicScratch =
-            new RemoteKinematicSample[64];
+            new RemoteKinematicSample[ProtocolConstants.MaxReplicatedNpcs];
         private readonly PlayerSemanticBatchRecord[] _playerSemanticScratch =
-            new PlayerSemanticBatchRecord[256];
+            new PlayerSemanticBatchRecord[ProtocolConstants.MaxReplicatedPlayers];
         private readonly ulong[] _entityRemoveBatchScratch =
             new ulong[256];
         private readonly ulong _clientNonce;

@@ -31,8 +31,8 @@ public sealed class DevelopmentProtocolClientOptions
     public double PacketLoss { get; set; }
     public double PacketDuplication { get; set; }
     public double PacketReordering { get; set; }
-    public ushort WorldSchemaVersion { get; set; } = 1;
-    public ushort WorldRevision { get; set; } = 13;
+    public ushort WorldSchemaVersion { get; set; } = BenchmarkWorldManifest.SchemaVersion;
+    public ushort WorldRevision { get; set; } = BenchmarkWorldManifest.WorldRevision;
     public ulong WorldContentHash { get; set; } = BenchmarkWorldManifest.ContentHash;
     public BenchmarkScenarioIdentity ExpectedScenario { get; set; }
 
