@@ -12,7 +12,7 @@ public static class MessageCodec
     {
         // Layout: nonce 0..7, cookie from 8, world content identity 28..39, and expected scenario
         // 40..55.
-        if (destination.Length < 56)
+        if (destination.Length < ClientHello.WireSize)
             return false;
 
         WirePrimitives.WriteUInt64(destination, 0, message.ClientNonce);
@@ -29,7 +29,7 @@ public static class MessageCodec
         message = default;
         // Decoders require an exact length while encoders accept any destination that is at least
         // the message size.
-        if (source.Length != 56)
+        if (source.Length != ClientHello.WireSize)
             return false;
 
         var clientNonce = WirePrimitives.ReadUInt64(source, 0);
@@ -47,7 +47,7 @@ public static class MessageCodec
     {
         // An empty cookie is refused because a retry without a cookie carries nothing to echo. The
         // reader rejects it too.
-        if (destination.Length < 28 || message.Cookie.IsEmpty)
+        if (destination.Length < HandshakeRetry.WireSize || message.Cookie.IsEmpty)
             return false;
 
         WirePrimitives.WriteUInt64(destination, 0, message.ClientNonce);
@@ -58,7 +58,7 @@ public static class MessageCodec
     public static bool TryReadHandshakeRetry(ReadOnlySpan<byte> source, out HandshakeRetry message)
     {
         message = default;
-        if (source.Length != 28)
+        if (source.Length != HandshakeRetry.WireSize)
             return false;
 
         var cookie = ReadHandshakeCookie(source.Slice(8, 20));
@@ -90,7 +90,7 @@ public static class MessageCodec
         // A benchmark scenario and a participant ordinal go together. A specified scenario
         // requires a nonzero ordinal, and an unspecified one requires 0. The reader enforces the
         // same pairing.
-        if (destination.Length < 40
+        if (destination.Length < ServerHello.WireSize
             || message.Scenario.IsSpecified != (message.BenchmarkParticipantOrdinal != 0))
             return false;
 
@@ -109,7 +109,7 @@ public static class MessageCodec
     public static bool TryReadServerHello(ReadOnlySpan<byte> source, out ServerHello message)
     {
         message = default;
-        if (source.Length != 40)
+        if (source.Length != ServerHello.WireSize)
             return false;
 
         var scenario = ReadScenarioIdentity(source.Slice(20, 16));
@@ -154,7 +154,7 @@ public static class MessageCodec
     {
         // Unknown kind or state values are refused on write, so the reader's enum checks never see
         // them from this encoder.
-        if (destination.Length < 36 || !IsValidAdmissionKind(status.Kind) ||
+        if (destination.Length < AdmissionStatus.WireSize || !IsValidAdmissionKind(status.Kind) ||
             !IsValidAdmissionState(status.State))
             return false;
 
@@ -174,7 +174,7 @@ public static class MessageCodec
     public static bool TryReadAdmissionStatus(ReadOnlySpan<byte> source, out AdmissionStatus status)
     {
         status = default;
-        if (source.Length != 36)
+        if (source.Length != AdmissionStatus.WireSize)
             return false;
 
         var kind = (AdmissionKind)source[32];
@@ -207,7 +207,7 @@ public static class MessageCodec
     public static bool TryWritePing(Span<byte> destination, in Ping message)
     {
         // Ping layout is a 4-byte id followed by an 8-byte timestamp, 12 bytes in all.
-        if (destination.Length < 12)
+        if (destination.Length < Ping.WireSize)
             return false;
         WirePrimitives.WriteUInt32(destination, 0, message.PingId);
         WirePrimitives.WriteUInt64(destination, 4, message.MonotonicTimestamp);
@@ -228,7 +228,7 @@ public static class MessageCodec
     public static bool TryReadPing(ReadOnlySpan<byte> source, out Ping message)
     {
         message = default;
-        if (source.Length != 12)
+        if (source.Length != Ping.WireSize)
             return false;
         message = new Ping(
             WirePrimitives.ReadUInt32(source, 0),
@@ -239,7 +239,7 @@ public static class MessageCodec
     public static bool TryWriteSessionClose(Span<byte> destination, in SessionClose message)
     {
         // Only ClientShutdown is currently an accepted close reason. Bytes 9..11 are zero padding.
-        if (destination.Length < 12 || !IsValidSessionCloseReason(message.Reason))
+        if (destination.Length < SessionClose.WireSize || !IsValidSessionCloseReason(message.Reason))
             return false;
 
         WirePrimitives.WriteUInt64(destination, 0, message.ClientNonce);
@@ -254,7 +254,7 @@ public static class MessageCodec
     {
         message = default;
         // The padding is checked before the reason byte is interpreted.
-        if (source.Length != 12 || source[9] != 0 || source[10] != 0 || source[11] != 0)
+        if (source.Length != SessionClose.WireSize || source[9] != 0 || source[10] != 0 || source[11] != 0)
             return false;
 
         var reason = (SessionCloseReason)source[8];
@@ -275,7 +275,7 @@ public static class MessageCodec
         // Layout by offset: header 0..11, frame 12..31, memory 32..51, transport 52..79, snapshot
         // 80..99, prediction 100..119, remote 120..167, visibility 168..183, gameplay 184..231.
         // That gives a total of 232 bytes.
-        if (destination.Length < 232 ||
+        if (destination.Length < ClientDiagnosticsReport.WireSize ||
             !IsCanonicalClientDiagnosticsReport(report))
             return false;
 
@@ -302,7 +302,7 @@ public static class MessageCodec
         report = default;
         // Bytes 164..167 are the last four bytes of the remote block (120 + 44). The writer zeroes
         // them, and they must read back as zero.
-        if (source.Length != 232 ||
+        if (source.Length != ClientDiagnosticsReport.WireSize ||
             source[164] != 0 || source[165] != 0 || source[166] != 0 || source[167] != 0)
             return false;
 
@@ -667,7 +667,7 @@ public static class MessageCodec
     /// </summary>
     public static bool TryWriteSnapshotChunkHeader(Span<byte> destination, in SnapshotChunkHeader header)
     {
-        if (destination.Length < 42)
+        if (destination.Length < SnapshotChunkHeader.WireSize)
             return false;
 
         var acknowledgementRequested =
@@ -717,7 +717,7 @@ public static class MessageCodec
     public static bool TryReadSnapshotChunkHeader(ReadOnlySpan<byte> source, out SnapshotChunkHeader header)
     {
         header = default;
-        if (source.Length != 42)
+        if (source.Length != SnapshotChunkHeader.WireSize)
             return false;
 
         var chunkCountWord = WirePrimitives.ReadUInt16(source, 14);
@@ -756,12 +756,12 @@ public static class MessageCodec
     public static bool TryWriteInputBatch(Span<byte> destination, ReadOnlySpan<InputCommand> commands, out int bytesWritten)
     {
         bytesWritten = 0;
-        if (commands.Length < 1 || commands.Length > 3)
+        if (commands.Length < 1 || commands.Length > ProtocolConstants.InputRedundancy)
             return false;
 
         // Wire size is one count byte plus 56 bytes per command. For example, 3 commands take 1 +
         // 168 = 169 bytes.
-        var written = 1 + commands.Length * 56;
+        var written = 1 + commands.Length * InputCommand.WireSize;
         if (destination.Length < written)
             return false;
 
@@ -805,14 +805,14 @@ public static class MessageCodec
         var commandCount = source[0];
         // The count is validated before it is used to size anything. Zero or more than three
         // commands is malformed, not an empty batch.
-        if (commandCount < 1 || commandCount > 3)
+        if (commandCount < 1 || commandCount > ProtocolConstants.InputRedundancy)
             return false;
         // The caller's span must hold every decoded command. Otherwise decoding fails rather than
         // truncating the batch.
         if (destination.Length < commandCount)
             return false;
         // The length must match exactly, so trailing or missing bytes are rejected.
-        if (source.Length != 1 + commandCount * 56)
+        if (source.Length != 1 + commandCount * InputCommand.WireSize)
             return false;
 
         var offset = 1;
@@ -848,7 +848,7 @@ public static class MessageCodec
     {
         // Entity id 0 is rejected, and the kind must lie in the Player..AreaEffect range. The
         // reader enforces the same rules.
-        if (destination.Length < 12 || removal.EntityId == 0 ||
+        if (destination.Length < ReplicatedEntityRemove.WireSize || removal.EntityId == 0 ||
             (byte)removal.Kind is < (byte)ReplicatedEntityKind.Player or > (byte)ReplicatedEntityKind.AreaEffect)
             return false;
 
@@ -868,7 +868,7 @@ public static class MessageCodec
         out ReplicatedEntityRemove removal)
     {
         removal = default;
-        if (source.Length != 12 || source[1] != 0 ||
+        if (source.Length != ReplicatedEntityRemove.WireSize || source[1] != 0 ||
             source[2] != 0 || source[3] != 0 ||
             source[0] is < (byte)ReplicatedEntityKind.Player or > (byte)ReplicatedEntityKind.AreaEffect)
             return false;
@@ -886,10 +886,10 @@ public static class MessageCodec
         out int bytesWritten)
     {
         bytesWritten = 0;
-        if (commands.Length < 1 || commands.Length > 3)
+        if (commands.Length < 1 || commands.Length > ProtocolConstants.AbilityCommandRedundancy)
             return false;
         // Each ability command takes 28 bytes, so three commands need 1 + 84 = 85 bytes.
-        var written = 1 + commands.Length * 28;
+        var written = 1 + commands.Length * AbilityCommand.WireSize;
         if (destination.Length < written)
             return false;
 
@@ -927,8 +927,8 @@ public static class MessageCodec
         var count = source[0];
         // The count range, the destination capacity and the exact length are all checked before
         // any command is read.
-        if (count < 1 || count > 3 ||
-            destination.Length < count || source.Length != 1 + count * 28)
+        if (count < 1 || count > ProtocolConstants.AbilityCommandRedundancy ||
+            destination.Length < count || source.Length != 1 + count * AbilityCommand.WireSize)
             return false;
 
         var offset = 1;
@@ -953,7 +953,7 @@ public static class MessageCodec
     {
         // The movement flags must be canonical and must name a valid movement-base handle. Ability
         // phase and spatial mode must pack into one byte. Any failure refuses the write.
-        if (destination.Length < 110 ||
+        if (destination.Length < PlayerSnapshot.WireSize ||
             !MovementBaseState.IsCanonical(snapshot.MovementFlags) ||
             !CombatLabArena.IsValidMovementBaseHandle(
                 MovementBaseState.GetHandle(snapshot.MovementFlags)) ||
@@ -1005,7 +1005,7 @@ public static class MessageCodec
     public static bool TryReadPlayerSnapshot(ReadOnlySpan<byte> source, out PlayerSnapshot snapshot)
     {
         snapshot = default;
-        if (source.Length != 110)
+        if (source.Length != PlayerSnapshot.WireSize)
             return false;
 
         // The presentation byte is unpacked first, so a malformed one fails before the snapshot is
@@ -1062,7 +1062,7 @@ public static class MessageCodec
     public static bool TryWriteNpcSnapshot(Span<byte> destination, in NpcSnapshot snapshot)
     {
         // Fixed 48-byte layout. Bytes 46..47 are always written as zero.
-        if (destination.Length < 48)
+        if (destination.Length < NpcSnapshot.WireSize)
             return false;
 
         WirePrimitives.WriteUInt64(destination, 0, snapshot.ServerTick);
@@ -1087,7 +1087,7 @@ public static class MessageCodec
     public static bool TryReadNpcSnapshot(ReadOnlySpan<byte> source, out NpcSnapshot snapshot)
     {
         snapshot = default;
-        if (source.Length != 48)
+        if (source.Length != NpcSnapshot.WireSize)
             return false;
 
         snapshot = new NpcSnapshot(
@@ -1115,11 +1115,11 @@ public static class MessageCodec
         out int bytesWritten)
     {
         bytesWritten = 0;
-        if (requests.Length < 1 || requests.Length > 3)
+        if (requests.Length < 1 || requests.Length > ProtocolConstants.InteractionRequestRedundancy)
             return false;
         // Each request takes 16 bytes: id, NPC id, kind and three zero padding bytes. Three
         // requests need 49 bytes.
-        var written = 1 + requests.Length * 16;
+        var written = 1 + requests.Length * InteractionRequest.WireSize;
         if (destination.Length < written)
             return false;
 
@@ -1154,9 +1154,9 @@ public static class MessageCodec
         // Same rules as the other batches: 1..3 entries, enough destination room, and an exact
         // total length.
         if (count < 1 ||
-            count > 3 ||
+            count > ProtocolConstants.InteractionRequestRedundancy ||
             destination.Length < count ||
-            source.Length != 1 + count * 16)
+            source.Length != 1 + count * InteractionRequest.WireSize)
             return false;
 
         var offset = 1;
@@ -1177,7 +1177,7 @@ public static class MessageCodec
         Span<byte> destination,
         in InteractionResult result)
     {
-        if (destination.Length < 24)
+        if (destination.Length < InteractionResult.WireSize)
             return false;
 
         WirePrimitives.WriteUInt32(destination, 0, result.RequestId);
@@ -1196,7 +1196,7 @@ public static class MessageCodec
         out InteractionResult result)
     {
         result = default;
-        if (source.Length != 24)
+        if (source.Length != InteractionResult.WireSize)
             return false;
 
         result = new InteractionResult(
@@ -1212,7 +1212,7 @@ public static class MessageCodec
         Span<byte> destination,
         in CombatEvent combatEvent)
     {
-        if (destination.Length < 54)
+        if (destination.Length < CombatEvent.WireSize)
             return false;
 
         WirePrimitives.WriteUInt32(destination, 0, combatEvent.EventId);
@@ -1241,7 +1241,7 @@ public static class MessageCodec
         out CombatEvent combatEvent)
     {
         combatEvent = default;
-        if (source.Length != 54)
+        if (source.Length != CombatEvent.WireSize)
             return false;
 
         combatEvent = new CombatEvent(
@@ -1264,7 +1264,7 @@ public static class MessageCodec
     {
         // Layout ends with start and end ticks at 44..59. The size is fixed at 60 bytes in both
         // directions.
-        if (destination.Length < 60)
+        if (destination.Length < AreaEffectSnapshot.WireSize)
             return false;
 
         WirePrimitives.WriteUInt64(destination, 0, snapshot.ServerTick);
@@ -1285,7 +1285,7 @@ public static class MessageCodec
     public static bool TryReadAreaEffectSnapshot(ReadOnlySpan<byte> source, out AreaEffectSnapshot snapshot)
     {
         snapshot = default;
-        if (source.Length != 60)
+        if (source.Length != AreaEffectSnapshot.WireSize)
             return false;
 
         snapshot = new AreaEffectSnapshot(

@@ -52,15 +52,15 @@ public static class PacketCodec
     /// </summary>
     public static bool TryWriteHeader(Span<byte> destination, in PacketHeader header)
     {
-        if (destination.Length < 40 ||
-            header.PayloadLength > 1160 ||
-            header.MessageCount > 16)
+        if (destination.Length < ProtocolConstants.HeaderSize ||
+            header.PayloadLength > ProtocolConstants.MaxPayloadSize ||
+            header.MessageCount > ProtocolConstants.MaxMessagesPerPacket)
         {
             return false;
         }
 
-        WirePrimitives.WriteUInt32(destination, 0, 827280717u);
-        WirePrimitives.WriteUInt16(destination, 4, 26);
+        WirePrimitives.WriteUInt32(destination, 0, ProtocolConstants.Magic);
+        WirePrimitives.WriteUInt16(destination, 4, ProtocolConstants.Version);
         WirePrimitives.WriteUInt16(destination, 6, (ushort)header.Flags);
         WirePrimitives.WriteUInt64(destination, 8, header.ConnectionId);
         WirePrimitives.WriteUInt32(destination, 16, header.Sequence);
@@ -80,10 +80,10 @@ public static class PacketCodec
         header = default;
         // The datagram must be at least the 40-byte header and at most 1200 bytes, which is 40
         // plus the 1160-byte payload cap.
-        if (datagram.Length < 40 ||
-            datagram.Length > 1200 ||
-            WirePrimitives.ReadUInt32(datagram, 0) != 827280717u ||
-            WirePrimitives.ReadUInt16(datagram, 4) != 26)
+        if (datagram.Length < ProtocolConstants.HeaderSize ||
+            datagram.Length > ProtocolConstants.MaxDatagramSize ||
+            WirePrimitives.ReadUInt32(datagram, 0) != ProtocolConstants.Magic ||
+            WirePrimitives.ReadUInt16(datagram, 4) != ProtocolConstants.Version)
         {
             return false;
         }
@@ -92,9 +92,9 @@ public static class PacketCodec
         var messageCount = datagram[38];
         // The declared payload length must match the datagram exactly, and an empty payload must
         // have zero messages while a non-empty one must have at least one.
-        if (payloadLength > 1160 ||
-            40 + payloadLength != datagram.Length ||
-            messageCount > 16 ||
+        if (payloadLength > ProtocolConstants.MaxPayloadSize ||
+            ProtocolConstants.HeaderSize + payloadLength != datagram.Length ||
+            messageCount > ProtocolConstants.MaxMessagesPerPacket ||
             payloadLength == 0 && messageCount != 0 ||
             payloadLength != 0 && messageCount == 0)
         {
@@ -116,7 +116,7 @@ public static class PacketCodec
     public static bool TryWriteMessageFrame(Span<byte> destination, MessageType type, MessageChannel channel, ReadOnlySpan<byte> payload, out int bytesWritten)
     {
         bytesWritten = 0;
-        var frameLength = 4 + payload.Length;
+        var frameLength = ProtocolConstants.MessageFrameHeaderSize + payload.Length;
         // The length prefix is 16 bits, so payloads over 65535 bytes are refused rather than
         // truncated.
         if (payload.Length > ushort.MaxValue || destination.Length < frameLength)
@@ -127,7 +127,7 @@ public static class PacketCodec
         destination[0] = (byte)type;
         destination[1] = (byte)channel;
         WirePrimitives.WriteUInt16(destination, 2, (ushort)payload.Length);
-        payload.CopyTo(destination[4..]);
+        payload.CopyTo(destination[ProtocolConstants.MessageFrameHeaderSize..]);
         bytesWritten = frameLength;
         return true;
     }
@@ -141,7 +141,7 @@ public static class PacketCodec
         type = default;
         channel = default;
         messagePayload = default;
-        if (offset < 0 || payload.Length - offset < 4)
+        if (offset < 0 || payload.Length - offset < ProtocolConstants.MessageFrameHeaderSize)
         {
             return false;
         }
@@ -149,7 +149,7 @@ public static class PacketCodec
         type = (MessageType)payload[offset];
         channel = (MessageChannel)payload[offset + 1];
         var length = WirePrimitives.ReadUInt16(payload, offset + 2);
-        var messageOffset = offset + 4;
+        var messageOffset = offset + ProtocolConstants.MessageFrameHeaderSize;
         // Compared as a subtraction so that a length near ushort.MaxValue cannot overflow the
         // offset sum.
         if (length > payload.Length - messageOffset)
