@@ -162,7 +162,7 @@ public static class PlayerSemanticBatchCodec
             current.ConnectionId == 0 ||
             current.ConnectionId != baseline.ConnectionId ||
             semanticChangeMask == 0 ||
-            (semanticChangeMask & 4123016191u) != 0)
+            (semanticChangeMask & ~RemoteKinematicProjection.PlayerSemanticStateMask) != 0)
         {
             return false;
         }
@@ -276,7 +276,7 @@ public static class PlayerSemanticBatchCodec
             }
 
             var changeMask = WirePrimitives.ReadUInt32(source, offset);
-            if (changeMask == 0 || (changeMask & 4123016191u) != 0)
+            if (changeMask == 0 || (changeMask & ~RemoteKinematicProjection.PlayerSemanticStateMask) != 0)
             {
                 return false;
             }
@@ -284,7 +284,7 @@ public static class PlayerSemanticBatchCodec
             var conventionalDeltaSize = SnapshotDeltaCodec.GetPlayerDeltaWireSize(changeMask);
             var recordSize = conventionalDeltaSize - 8;
             // A conventional size under 12 would give a record shorter than the 4-byte mask.
-            if (conventionalDeltaSize < HeaderSize || source.Length - offset < recordSize)
+            if (conventionalDeltaSize < WirePrimitives.DeltaHeaderSize || source.Length - offset < recordSize)
             {
                 return false;
             }
@@ -318,7 +318,7 @@ public static class PlayerSemanticBatchCodec
         if (record.EntityId == 0 ||
             record.EntityId != baseline.ConnectionId ||
             record.ChangeMask == 0 ||
-            (record.ChangeMask & 4123016191u) != 0 ||
+            (record.ChangeMask & ~RemoteKinematicProjection.PlayerSemanticStateMask) != 0 ||
             record.EncodedOffset < HeaderSize ||
             record.EncodedLength < 4 ||
             record.EncodedOffset > source.Length - record.EncodedLength ||
@@ -337,7 +337,7 @@ public static class PlayerSemanticBatchCodec
     /// </summary>
     public static int GetEncodedRecordWireSize(int conventionalDeltaWireSize, ulong previousEntityId, ulong entityId)
     {
-        if (conventionalDeltaWireSize < HeaderSize || entityId == 0 || previousEntityId != 0 && entityId <= previousEntityId)
+        if (conventionalDeltaWireSize < WirePrimitives.DeltaHeaderSize || entityId == 0 || previousEntityId != 0 && entityId <= previousEntityId)
         {
             return 0;
         }

@@ -73,8 +73,8 @@ namespace MMO.Shared.Protocol
         /// </summary>
         static readonly OpcodeInfo[] AllInfos =
         {
-            new OpcodeInfo(Opcode.Ping, MessageDirection.ClientToServer, DeliveryKind.Unreliable, 2),
-            new OpcodeInfo(Opcode.Pong, MessageDirection.ServerToClient, DeliveryKind.Unreliable, 2),
+            new OpcodeInfo(Opcode.Ping, MessageDirection.ClientToServer, DeliveryKind.Unreliable, NetChannels.Unreliable),
+            new OpcodeInfo(Opcode.Pong, MessageDirection.ServerToClient, DeliveryKind.Unreliable, NetChannels.Unreliable),
             new OpcodeInfo(Opcode.HandshakeRequest, MessageDirection.ClientToServer, DeliveryKind.ReliableOrdered),
             new OpcodeInfo(Opcode.HandshakeAccepted, MessageDirection.ServerToClient, DeliveryKind.ReliableOrdered),
             new OpcodeInfo(Opcode.HandshakeRejected, MessageDirection.ServerToClient, DeliveryKind.ReliableOrdered),

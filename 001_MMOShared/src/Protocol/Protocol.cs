@@ -15,9 +15,9 @@ namespace MMO.Shared.Protocol
         {
             switch (kind)
             {
-                case ReplicatedEntityKind.Player: return 256;
-                case ReplicatedEntityKind.NonPlayerCharacter: return 64;
-                case ReplicatedEntityKind.AreaEffect: return 32;
+                case ReplicatedEntityKind.Player: return ProtocolConstants.MaxReplicatedPlayers;
+                case ReplicatedEntityKind.NonPlayerCharacter: return ProtocolConstants.MaxReplicatedNpcs;
+                case ReplicatedEntityKind.AreaEffect: return ProtocolConstants.MaxReplicatedAreaEffects;
                 default: return 0;
             }
         }

@@ -192,11 +192,8 @@ public static class BenchmarkWorldManifest
             Append(ref hash, (ushort)station.Capabilities);
         }
 
-        // This count must match the number of static boxes CombatLabArena holds. If the arena's
-        // index range were smaller, GetStaticBox would be asked for indices it may not have.
-        // Update this literal and its loop bound together.
-        Append(ref hash, 79);
-        for (int index = 0; index < 79; index++)
+        Append(ref hash, CombatLabArena.StaticBoxCount);
+        for (int index = 0; index < CombatLabArena.StaticBoxCount; index++)
         {
             ArenaBox solid = CombatLabArena.GetStaticBox(index);
             Append(ref hash, solid.MinimumXMillimetres);
@@ -208,10 +205,8 @@ public static class BenchmarkWorldManifest
             Append(ref hash, (byte)solid.Purpose);
         }
 
-        // The cylinder count literal and its loop bound must stay equal, and must match the
-        // arena's cylinder table.
-        Append(ref hash, 28);
-        for (int index = 0; index < 28; index++)
+        Append(ref hash, CombatLabArena.CylinderCount);
+        for (int index = 0; index < CombatLabArena.CylinderCount; index++)
         {
             ArenaCylinder cylinder = CombatLabArena.GetCylinder(index);
             Append(ref hash, cylinder.CentreXMillimetres);
@@ -221,9 +216,8 @@ public static class BenchmarkWorldManifest
             Append(ref hash, cylinder.MaximumYMillimetres);
         }
 
-        // The ramp count literal and its loop bound must stay equal.
-        Append(ref hash, 6);
-        for (int index = 0; index < 6; index++)
+        Append(ref hash, CombatLabArena.RampCount);
+        for (int index = 0; index < CombatLabArena.RampCount; index++)
         {
             ArenaRamp ramp = CombatLabArena.GetRamp(index);
             Append(ref hash, ramp.CentreXMillimetres);
@@ -235,9 +229,8 @@ public static class BenchmarkWorldManifest
             Append(ref hash, ramp.UphillYaw);
         }
 
-        // The elevator count literal and its loop bound must stay equal.
-        Append(ref hash, 6);
-        for (int index = 0; index < 6; index++)
+        Append(ref hash, CombatLabArena.ElevatorCount);
+        for (int index = 0; index < CombatLabArena.ElevatorCount; index++)
         {
             ArenaElevator elevator = CombatLabArena.GetElevator(index);
             Append(ref hash, elevator.CentreXMillimetres);
@@ -252,9 +245,8 @@ public static class BenchmarkWorldManifest
             Append(ref hash, elevator.PhaseOffsetTicks);
         }
 
-        // The ladder count literal and its loop bound must stay equal.
-        Append(ref hash, 5);
-        for (int index = 0; index < 5; index++)
+        Append(ref hash, CombatLabArena.LadderCount);
+        for (int index = 0; index < CombatLabArena.LadderCount; index++)
         {
             ArenaLadder ladder = CombatLabArena.GetLadder(index);
             Append(ref hash, ladder.CentreXMillimetres);
@@ -266,9 +258,8 @@ public static class BenchmarkWorldManifest
             Append(ref hash, ladder.ClimbFacingYaw);
         }
 
-        // The portal count literal and its loop bound must stay equal.
-        Append(ref hash, 6);
-        for (int index = 0; index < 6; index++)
+        Append(ref hash, CombatLabArena.PortalCount);
+        for (int index = 0; index < CombatLabArena.PortalCount; index++)
         {
             ArenaPortal portal = CombatLabArena.GetPortal(index);
             Append(ref hash, portal.CentreXMillimetres);
@@ -283,9 +274,8 @@ public static class BenchmarkWorldManifest
             Append(ref hash, portal.ExitYaw);
         }
 
-        // The teleporter count literal and its loop bound must stay equal.
-        Append(ref hash, 4);
-        for (int index = 0; index < 4; index++)
+        Append(ref hash, CombatLabArena.TeleporterCount);
+        for (int index = 0; index < CombatLabArena.TeleporterCount; index++)
         {
             ArenaTeleporter teleporter = CombatLabArena.GetTeleporter(index);
             Append(ref hash, teleporter.CentreXMillimetres);
@@ -297,9 +287,8 @@ public static class BenchmarkWorldManifest
             Append(ref hash, teleporter.DestinationYaw);
         }
 
-        // The door count literal and its loop bound must stay equal.
-        Append(ref hash, 6);
-        for (int index = 0; index < 6; index++)
+        Append(ref hash, CombatLabArena.DoorCount);
+        for (int index = 0; index < CombatLabArena.DoorCount; index++)
         {
             ArenaDoor door = CombatLabArena.GetDoor(index);
             Append(ref hash, door.EntityId);

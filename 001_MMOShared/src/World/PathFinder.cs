@@ -72,7 +72,7 @@ public sealed class PathFinder
         GridPoint goal,
         List<GridPoint> result,
         bool allowDiagonals = true,
-        int maxSteps = 96)
+        int maxSteps = MovementRules.MaxPathSteps)
     {
         if (result is null)
         {
